@@ -1,0 +1,518 @@
+/*
+ * Numeric value holders for the VmRuntime interpreter, one class per numeric type, each wrapping a
+ * single private field. Callers read the type through GetValueType and GetValueTypeCode, duplicate
+ * a value with Copy, overwrite it with SetValue and read it back through the To* accessors, which
+ * use plain casts outside any checked block. ConvertTo is the checked path. It boxes the value as
+ * the requested type, and when unsignedSource is set it first reads integer bits as unsigned, so a
+ * negative value raises OverflowException where a signed read would not.
+ */
+using System;
+
+public partial class VmRuntime
+{
+	private sealed partial class Int32Value : VmNumber
+	{
+		/// <summary>
+		/// Pointer-sized targets are handled before the TypeCode switch because IntPtr and UIntPtr
+		/// map to TypeCode.Object.
+		/// </summary>
+		public override object ConvertTo(Type targetType, bool unsignedSource)
+		{
+			if (targetType == typeof(IntPtr))
+			{
+				// On a 32-bit process the value must fit an int, so an unsigned read of a negative
+				// value overflows: frn = -1 becomes 4294967295, which is above int.MaxValue and
+				// throws.
+				if (IntPtr.Size == 4)
+				{
+					int narrow = unsignedSource ? checked((int)(uint)frn) : frn;
+					return new IntPtr(narrow);
+				}
+				// A 64-bit pointer holds any uint, so an unsigned read zero-extends: -1 becomes
+				// 4294967295 with no exception.
+				long wide = unsignedSource ? (long)(uint)frn : frn;
+				return new IntPtr(wide);
+			}
+			if (targetType == typeof(UIntPtr))
+			{
+				// A signed read rejects negatives with OverflowException, while an unsigned read
+				// keeps the bits as they are.
+				uint value = unsignedSource ? (uint)frn : checked((uint)frn);
+				return new UIntPtr(value);
+			}
+			switch (Type.GetTypeCode(targetType))
+			{
+			case TypeCode.SByte:
+				// With unsignedSource, the bits are first taken as a uint without a check, and
+				// then narrowed with a check. So -1 becomes 4294967295 and throws, while a signed
+				// read returns -1.
+				return unsignedSource ? checked((sbyte)unchecked((uint)frn)) : checked((sbyte)frn);
+			case TypeCode.Byte:
+				return unsignedSource ? checked((byte)unchecked((uint)frn)) : checked((byte)frn);
+			case TypeCode.Int16:
+				return unsignedSource ? checked((short)unchecked((uint)frn)) : checked((short)frn);
+			case TypeCode.UInt16:
+				return unsignedSource ? checked((ushort)(uint)frn) : checked((ushort)frn);
+			case TypeCode.Int32:
+				return unsignedSource ? checked((int)(uint)frn) : frn;
+			case TypeCode.UInt32:
+				return unsignedSource ? (uint)frn : checked((uint)frn);
+			case TypeCode.Int64:
+				return unsignedSource ? (long)(uint)frn : (long)frn;
+			case TypeCode.UInt64:
+				return unsignedSource ? (uint)frn : checked((uint)frn);
+			case TypeCode.Double:
+				// An unsigned read of -1 yields 4294967295.0.
+				return unsignedSource ? (double)(uint)frn : (double)frn;
+			// Every other type code, including Single, Boolean and Char, is rejected.
+			default:
+				throw new ArgumentException();
+			}
+		}
+	}
+
+	private sealed partial class Int64Value : VmNumber
+	{
+		/// <summary>
+		/// The stored 64-bit value that every accessor and conversion reads.
+		/// </summary>
+		private long fro;
+
+		public override Type GetValueType()
+		{
+			return typeof(long);
+		}
+
+		public override TypeCode GetValueTypeCode()
+		{
+			return TypeCode.Int64;
+		}
+
+		/// <summary>
+		/// This reinterprets the bits without a check, so -1 becomes 18446744073709551615.
+		/// </summary>
+		public override VmValue ToUnsignedValue()
+		{
+			return new UInt64Value((ulong)this.fro);
+		}
+
+		public override VmValue Copy()
+		{
+			return new Int64Value(this.fro);
+		}
+
+		public override object GetBoxedValue()
+		{
+			return this.fro;
+		}
+
+		public override void SetValue(object value)
+		{
+			this.fro = Convert.ToInt64(value);
+		}
+
+		public override bool ToBoolean()
+		{
+			// Any nonzero value, negative ones included, counts as true.
+			return (ulong)this.fro > 0UL;
+		}
+
+		public override char ToChar()
+		{
+			return (char)this.fro;
+		}
+
+		public override byte ToByte()
+		{
+			return (byte)this.fro;
+		}
+
+		public override sbyte ToSByte()
+		{
+			return (sbyte)this.fro;
+		}
+
+		public override short ToInt16()
+		{
+			return (short)this.fro;
+		}
+
+		public override int ToInt32()
+		{
+			return (int)this.fro;
+		}
+
+		public override long ToInt64()
+		{
+			return this.fro;
+		}
+
+		public override ushort ToUInt16()
+		{
+			return (ushort)this.fro;
+		}
+
+		public override uint ToUInt32()
+		{
+			return (uint)this.fro;
+		}
+
+		public override ulong ToUInt64()
+		{
+			return (ulong)this.fro;
+		}
+
+		public override float ToSingle()
+		{
+			return (float)this.fro;
+		}
+
+		public override double ToDouble()
+		{
+			return this.fro;
+		}
+
+		public override IntPtr ToIntPtr()
+		{
+			// On a 32-bit process, the value is first cut to its low 32 bits and sign-extended.
+			// This keeps the IntPtr(long) constructor from throwing on values beyond the int
+			// range.
+			if (IntPtr.Size != 4)
+			{
+				return new IntPtr(this.fro);
+			}
+			long value = (int)this.fro;
+			return new IntPtr(value);
+		}
+
+		public override UIntPtr ToUIntPtr()
+		{
+			if (UIntPtr.Size != 4)
+			{
+				return new UIntPtr((ulong)this.fro);
+			}
+			// Keeps only the low 32 bits on a 32-bit process, for the same reason as ToIntPtr.
+			return new UIntPtr((ulong)(uint)this.fro);
+		}
+
+		public override object ConvertTo(Type targetType, bool unsignedSource)
+		{
+			if (targetType == typeof(IntPtr))
+			{
+				// With unsignedSource, a negative fro reads as a ulong above long.MaxValue, and
+				// the checked cast throws.
+				long value = unsignedSource ? checked((long)unchecked((ulong)fro)) : fro;
+				return new IntPtr(value);
+			}
+			if (targetType == typeof(UIntPtr))
+			{
+				ulong value = unsignedSource ? (ulong)fro : checked((ulong)fro);
+				return new UIntPtr(value);
+			}
+			switch (Type.GetTypeCode(targetType))
+			{
+			case TypeCode.SByte:
+				return unsignedSource ? checked((sbyte)(ulong)fro) : checked((sbyte)fro);
+			case TypeCode.Byte:
+				return unsignedSource ? checked((byte)(ulong)fro) : checked((byte)fro);
+			case TypeCode.Int16:
+				return unsignedSource ? checked((short)unchecked((ulong)fro)) : checked((short)fro);
+			case TypeCode.UInt16:
+				// An unsigned read drops the upper 32 bits without a check before the checked
+				// narrowing to ushort.
+				return unsignedSource ? checked((ushort)unchecked((uint)fro)) : checked((ushort)fro);
+			case TypeCode.Int32:
+				return unsignedSource ? checked((int)(ulong)fro) : checked((int)fro);
+			case TypeCode.UInt32:
+				return unsignedSource ? checked((uint)(ulong)fro) : checked((uint)fro);
+			case TypeCode.Int64:
+				return unsignedSource ? checked((long)unchecked((ulong)fro)) : fro;
+			case TypeCode.UInt64:
+				return unsignedSource ? (ulong)fro : checked((ulong)fro);
+			case TypeCode.Double:
+				// An unsigned read of -1 yields about 1.8446744073709552E19.
+				return unsignedSource ? (double)(ulong)fro : (double)fro;
+			default:
+				throw new ArgumentException();
+			}
+		}
+	}
+
+	private sealed partial class SingleValue : VmNumber
+	{
+		/// <summary>
+		/// The stored single-precision value.
+		/// </summary>
+		private float frp;
+
+		public override Type GetValueType()
+		{
+			return typeof(float);
+		}
+
+		public override TypeCode GetValueTypeCode()
+		{
+			return TypeCode.Single;
+		}
+
+		public override VmValue Copy()
+		{
+			return new SingleValue(this.frp);
+		}
+
+		public override object GetBoxedValue()
+		{
+			return frp;
+		}
+
+		public override void SetValue(object value)
+		{
+			this.frp = Convert.ToSingle(value);
+		}
+
+		public override bool ToBoolean()
+		{
+			// Returns true for any nonzero value.
+			return Convert.ToBoolean(frp);
+		}
+
+		public override sbyte ToSByte()
+		{
+			return (sbyte)frp;
+		}
+
+		public override short ToInt16()
+		{
+			return (short)this.frp;
+		}
+
+		public override int ToInt32()
+		{
+			return (int)this.frp;
+		}
+
+		public override long ToInt64()
+		{
+			return (long)frp;
+		}
+
+		public override char ToChar()
+		{
+			// The value goes through ushort first, because char holds 16-bit code units.
+			return (char)(ushort)this.frp;
+		}
+
+		public override byte ToByte()
+		{
+			return (byte)this.frp;
+		}
+
+		public override ushort ToUInt16()
+		{
+			return (ushort)this.frp;
+		}
+
+		public override uint ToUInt32()
+		{
+			return (uint)this.frp;
+		}
+
+		public override ulong ToUInt64()
+		{
+			return (ulong)frp;
+		}
+
+		public override float ToSingle()
+		{
+			return frp;
+		}
+
+		public override double ToDouble()
+		{
+			return this.frp;
+		}
+
+		public override IntPtr ToIntPtr()
+		{
+			if (IntPtr.Size != 4)
+			{
+				return new IntPtr((long)frp);
+			}
+			long value = (int)frp;
+			return new IntPtr(value);
+		}
+
+		public override UIntPtr ToUIntPtr()
+		{
+			if (IntPtr.Size != 4)
+			{
+				return new UIntPtr((ulong)frp);
+			}
+			return new UIntPtr((ulong)(uint)frp);
+		}
+
+		/// <summary>
+		/// A checked cast from float truncates toward zero and throws only when the truncated value
+		/// is out of range. For example, 3.7f to Int32 gives 3, and 300.9f to Byte throws.
+		/// </summary>
+		public override object ConvertTo(Type targetType, bool unsignedSource)
+		{
+			if (targetType == typeof(IntPtr))
+			{
+				// The pointer targets ignore unsignedSource and always check against the 64-bit
+				// range.
+				return new IntPtr(checked((long)frp));
+			}
+			if (targetType == typeof(UIntPtr))
+			{
+				return new UIntPtr(checked((ulong)frp));
+			}
+			switch (Type.GetTypeCode(targetType))
+			{
+			case TypeCode.SByte:
+				// With unsignedSource, the value passes through a checked uint cast, so -5f throws
+				// here, while a signed read returns -5.
+				return unsignedSource ? checked((sbyte)(uint)frp) : checked((sbyte)frp);
+			case TypeCode.Byte:
+				return checked((byte)frp);
+			case TypeCode.Int16:
+				return unsignedSource ? checked((short)(uint)frp) : checked((short)frp);
+			case TypeCode.UInt16:
+				return checked((ushort)frp);
+			case TypeCode.Int32:
+				return checked((int)frp);
+			case TypeCode.UInt32:
+				return checked((uint)frp);
+			case TypeCode.UInt64:
+				return checked((ulong)frp);
+			// Single, Double, Int64 and the non-numeric codes are not handled and throw
+			// ArgumentException.
+			default:
+				throw new ArgumentException();
+			}
+		}
+	}
+
+	private sealed partial class DoubleValue : VmNumber
+	{
+		private double frq;
+
+		/// <summary>
+		/// The only way to set the initial value; it is stored as given, including NaN and
+		/// infinities.
+		/// </summary>
+		public DoubleValue(double value)
+		{
+			frq = value;
+		}
+
+		public override Type GetValueType()
+		{
+			return typeof(double);
+		}
+
+		public override TypeCode GetValueTypeCode()
+		{
+			return TypeCode.Double;
+		}
+
+		public override VmValue Copy()
+		{
+			return new DoubleValue(frq);
+		}
+
+		public override object GetBoxedValue()
+		{
+			return frq;
+		}
+
+		public override void SetValue(object value)
+		{
+			// Unlike the other classes, this unboxes directly instead of calling Convert. A boxed
+			// int throws InvalidCastException, and null throws NullReferenceException.
+			this.frq = (double)value;
+		}
+
+		public override bool ToBoolean()
+		{
+			// Returns true for any nonzero value.
+			return Convert.ToBoolean(this.frq);
+		}
+
+		public override sbyte ToSByte()
+		{
+			return (sbyte)this.frq;
+		}
+
+		public override short ToInt16()
+		{
+			return (short)this.frq;
+		}
+
+		public override int ToInt32()
+		{
+			return (int)this.frq;
+		}
+
+		public override long ToInt64()
+		{
+			return (long)frq;
+		}
+
+		public override char ToChar()
+		{
+			return (char)(ushort)frq;
+		}
+
+		public override byte ToByte()
+		{
+			return (byte)this.frq;
+		}
+
+		public override ushort ToUInt16()
+		{
+			return (ushort)frq;
+		}
+
+		public override uint ToUInt32()
+		{
+			return (uint)frq;
+		}
+
+		public override ulong ToUInt64()
+		{
+			return (ulong)frq;
+		}
+
+		public override float ToSingle()
+		{
+			return (float)frq;
+		}
+
+		public override double ToDouble()
+		{
+			return frq;
+		}
+
+		public override IntPtr ToIntPtr()
+		{
+			if (IntPtr.Size != 4)
+			{
+				return new IntPtr((long)frq);
+			}
+			// On a 32-bit process, the value is cut to int before widening, so the IntPtr(long)
+			// constructor receives a value that fits.
+			long value = (int)frq;
+			return new IntPtr(value);
+		}
+
+		public override UIntPtr ToUIntPtr()
+		{
+			if (IntPtr.Size != 4)
+			{
+				return new UIntPtr((ulong)frq);
+			}
+			return new UIntPtr((ulong)(uint)frq);
+		}
+	}
+}
