@@ -1,0 +1,6 @@
+namespace T_prog.BLL
+{
+    public class BLL_SYS
+    {
+    }
+}

@@ -1,0 +1,6 @@
+namespace T_prog.USL
+{
+    public class mainUI_msg
+    {
+    }
+}

@@ -1,0 +1,6 @@
+namespace prog.DAL
+{
+    public class Tooldal
+    {
+    }
+}

@@ -1,0 +1,6 @@
+namespace prog.DLL
+{
+    public class ConstStr
+    {
+    }
+}
