@@ -5,8 +5,6 @@ using System.Security.Cryptography;
 using prog.DLL;
 using prog.DAL;
 using T_prog.DAL;
-using T_prog.BLL.BLL_HELPS;
-using T_prog.Features;
 
 namespace T_prog.AcmRecovery
 {

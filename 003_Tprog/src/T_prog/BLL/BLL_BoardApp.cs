@@ -1,6 +1,4 @@
-using T_prog.DLL;
 using T_prog.DAL;
-using T_prog.BLL.BLL_HELPS;
 using prog.DLL;
 using T_prog.AcmRecovery;
 using static T_prog.BLL.BLL_BoardApp;

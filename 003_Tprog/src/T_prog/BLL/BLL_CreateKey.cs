@@ -1,7 +1,5 @@
 using System.Collections.Generic;
-using T_prog.DLL;
 using T_prog.DAL;
-using T_prog.BLL.BLL_RFID_SIMU.BLL_iTool;
 using System.Security.Cryptography; // 添加这个命名空间
 using prog.DAL;
 using prog.DLL;

@@ -1,4 +1,3 @@
-using T_prog.DLL;
 using T_prog.DAL;
 using T_prog.USL;
 using prog.DLL;

@@ -1,7 +1,5 @@
-using T_prog.DLL;
 using T_prog.DAL;
 using T_prog.USL;
-using T_prog.BLL.BLL_RFID_SIMU;
 using System.Windows.Forms;
 using prog.DLL;
 using static T_prog.BLL.BLL_FREQ;

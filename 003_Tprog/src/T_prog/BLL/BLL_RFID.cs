@@ -1,4 +1,3 @@
-using T_prog.DLL;
 using T_prog.DAL;
 using prog.DLL;
 using prog.DAL;

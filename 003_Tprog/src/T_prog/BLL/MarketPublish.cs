@@ -98,6 +98,10 @@ namespace T_prog.BLL
         public List<MarketAssetItem> installedItems { get; set; }
     }
 
+    public class MarketAssetItem
+    {
+    }
+
     /// <summary>
     /// downloaded and replacedExisting are independent flags, so any combination can be set
     /// alongside success.

@@ -13,11 +13,6 @@ using System.Threading.Tasks;
 using System.Windows.Forms;
 using T_prog.Config;
 using T_prog.DAL;
-using T_prog.IO;
-using T_prog.LOG;
-using T_prog.UI.Status;
-using static funRFID.cFunRFID;
-using static funRFID.CClient;
 
 namespace T_prog.BLL
 {

@@ -16,11 +16,7 @@ using System.Security.Cryptography;
 using System.Web.Script.Serialization;
 using System.Windows.Forms;
 using T_prog.DAL;
-using T_prog.IO;
-using T_prog.LOG;
 using T_prog.Config;
-using T_prog.UI;
-using T_prog.UI.Status;
 
 namespace T_prog.BLL
 {

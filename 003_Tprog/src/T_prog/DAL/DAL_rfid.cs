@@ -6,7 +6,6 @@
  * meaningful. DAL_rfid holds one field per family alongside a chipT value.
  */
 using System.Runtime.InteropServices;
-using funRFID;
 
 namespace T_prog.DAL
 {

@@ -5,9 +5,6 @@
  */
 using System;
 using System.Collections.Generic;
-using T_prog.LOG;
-using T_prog.UI.Logger;
-using T_prog.UI.Status;
 using System.Security.Cryptography;
 
 namespace T_prog.DAL

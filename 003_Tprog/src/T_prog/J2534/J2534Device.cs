@@ -50,5 +50,12 @@ namespace T_prog.J2534
         /// An eight-byte signature: four ASCII letters followed by four bytes.
         /// </summary>
         private static readonly byte[] Magic={(byte)'O',(byte)'A',(byte)'C',(byte)'P',0,2,0,0};
+        /// <summary>
+        /// True when the process environment sets ECU_COMPONENT_PACKAGE to 1.
+        /// </summary>
+        internal static bool RequestedByEnvironment()
+        {
+            return Environment.GetEnvironmentVariable("ECU_COMPONENT_PACKAGE")=="1";
+        }
     }
 }

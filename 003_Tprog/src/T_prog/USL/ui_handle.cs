@@ -1,0 +1,6 @@
+namespace T_prog.USL
+{
+    public class ui_handle
+    {
+    }
+}
