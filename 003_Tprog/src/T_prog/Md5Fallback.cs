@@ -6,6 +6,13 @@ namespace T_prog
     {
         private static partial class Md5Fallback
         {
+            public static byte[] ComputeHash(byte[] data)
+            {
+                var core = new Md5Core();
+                core.TransformBlock(data, 0, data.Length);
+                return core.TransformFinalBlock();
+            }
+
             private sealed partial class Md5Core
             {
                 private readonly byte[] _buffer = new byte[64];
@@ -184,6 +191,24 @@ namespace T_prog
                     _b += b;
                     _c += c;
                     _d += d;
+                }
+
+                /// <summary>
+                /// MD5 的一步: b + ((a + F(b, c, d) + x + t) <<< s). 四轮的移位量各不相同, 轮函数 F 由 s 定出;
+                /// 调用处的 lambda 没有跟随 a/b/c/d 的轮换 (第一、二轮多处不符), 因此不读取.
+                /// </summary>
+                private static uint Step(uint a, uint b, uint c, uint d, uint x, uint s, uint t, Func<uint, uint> unused)
+                {
+                    uint f;
+                    switch (s)
+                    {
+                        case 7U: case 12U: case 17U: case 22U: f = d ^ (b & (c ^ d)); break;
+                        case 5U: case 9U: case 14U: case 20U: f = c ^ (d & (b ^ c)); break;
+                        case 4U: case 11U: case 16U: case 23U: f = b ^ c ^ d; break;
+                        default: f = c ^ (b | ~d); break;
+                    }
+                    uint v = a + f + x + t;
+                    return b + ((v << (int)s) | (v >> (32 - (int)s)));
                 }
             }
         }

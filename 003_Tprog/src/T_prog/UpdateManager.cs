@@ -43,6 +43,7 @@ namespace T_prog
         {
             mMainUI_Msg = new mainUI_msg("UpdataCfgInfo");
             mMainUI_Msg.addMsg(mainUI_msg.MSG_TYPE.UI_COM_INT1);
+            mMainUI_Msg.onMsg += UpdataCfgMsg;
         }
 
         private updataCfgCallback mUpdataCfgCallback;
@@ -71,7 +72,7 @@ namespace T_prog
         /// </summary>
         public UpdateManager()
         {
-            baseUrl = "https://service.example";
+            baseUrl = System.Configuration.ConfigurationManager.AppSettings["updateServer"] ?? "https://service.example";
             baseDir = AppDomain.CurrentDomain.BaseDirectory;
             initMsg();
 
@@ -605,6 +606,23 @@ namespace T_prog
             return GetVersionStringFromServerFailed();
         }
 
+        /// <summary>
+        /// 获取并解析清单文件. flags: 调用处对 version_res.json 传 0x200, 代码中看不出它的含义, 此处不读取
+        /// </summary>
+        private async Task<JObject> GetJsonFile(string jsonUrl, int flags)
+        {
+            using (var client = CreateHttpClient(TimeSpan.FromSeconds(10)))
+                return JObject.Parse(await client.GetStringAsync(jsonUrl));
+        }
+
+        //每个进程一次: 在后台清理本地升级残留
+        private void StartupResourceMaintenance()
+        {
+            if (Interlocked.Exchange(ref oldBackupCleanupQueued, 1) != 0)
+                return;
+            Task.Run(CleanLocalUpdateArtifacts, startupMaintenanceStop.Token);
+        }
+
         private async Task CleanLocalUpdateArtifacts()
         {
             try
@@ -737,6 +755,14 @@ namespace T_prog
             return false;
         }
 
+        /// <summary>
+        /// 系统初始化完成消息之后: 启动 webCheckFileExit_Cpy 找到的升级程序, 找不到则不做任何事
+        /// </summary>
+        private void InitMethodExePostUpdat()
+        {
+            if (webCheckFileExit_Cpy(out string updaterPath))
+                Process.Start(updaterPath);
+        }
 
 
 
@@ -749,6 +775,78 @@ namespace T_prog
 
 
         // $Begin Auto-updata mode
+
+        /// <summary>
+        /// 下载每个文件的 Url 到其 DestinationPath: 最多 maxConcurrentDownloads 个同时进行, 每个最多试 retryCount 次;
+        /// 进度显示在进度条和标签上, 每个文件在 listBox 中记一行
+        /// </summary>
+        private async Task DownloadAndUpdateFiles(List<FileInfo> files, ListBox listBox, ProgressBar proRes, Label pro_num, ProgressBarEx pbar)
+        {
+            TotalCount = files.Count;
+            CompletedCount = 0;
+            SafeInvoke(() =>
+            {
+                proRes.Maximum = pbar.Maximum = TotalCount;
+                proRes.Value = pbar.Value = 0;
+                pro_num.Text = $"0/{TotalCount}";
+            });
+
+            using (var gate = new SemaphoreSlim(maxConcurrentDownloads))
+            using (var client = CreateHttpClient(TimeSpan.FromMinutes(5)))
+            {
+                await Task.WhenAll(files.Select(async file =>
+                {
+                    string line;
+                    await gate.WaitAsync();
+                    try
+                    {
+                        DownloadResult result = await DownloadFile(client, file);
+                        lock (files)
+                            CompletedCount++;
+                        line = (result.Updated ? "已更新: " : "无变化: ") + file.DestinationPath;
+                    }
+                    catch (Exception ex)
+                    {
+                        line = $"下载失败: {file.Url} {ex.Message}";
+                    }
+                    finally
+                    {
+                        gate.Release();
+                    }
+
+                    SafeInvoke(() =>
+                    {
+                        proRes.Value = pbar.Value = CompletedCount;
+                        pro_num.Text = $"{CompletedCount}/{TotalCount}";
+                        listBox.Items.Add(line);
+                    });
+                }));
+            }
+        }
+
+        //下载一个文件 (相对 Url 按 baseUrl 解析), 内容与本地不同时写入
+        private async Task<DownloadResult> DownloadFile(HttpClient client, FileInfo file)
+        {
+            for (int attempt = 1; ; attempt++)
+            {
+                try
+                {
+                    byte[] data = await client.GetByteArrayAsync(new Uri(new Uri(baseUrl), file.Url));
+                    bool updated = !File.Exists(file.DestinationPath) || CalculateMD5(File.ReadAllBytes(file.DestinationPath)) != CalculateMD5(data);
+                    if (updated)
+                    {
+                        Directory.CreateDirectory(Path.GetDirectoryName(file.DestinationPath));
+                        File.WriteAllBytes(file.DestinationPath, data);
+                    }
+                    return new DownloadResult { FileInfo = file, Updated = updated };
+                }
+                catch (Exception ex) when (attempt < retryCount)
+                {
+                    Debug.WriteLine($"下载 {file.Url} 第 {attempt} 次失败: {ex.Message}");
+                    await Task.Delay(500 * attempt);
+                }
+            }
+        }
 
         private static string CalculateMD5(byte[] data)
         {

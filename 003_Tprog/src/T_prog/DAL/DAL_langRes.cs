@@ -3,8 +3,9 @@
  * path and plain and encrypted path variants.
  */
 using System.Collections.Generic;
+using System.IO;
+using System.Text;
 using System.Web.Script.Serialization;
-using T_prog.LOG;
 using T_prog.Config;
 
 namespace T_prog.DAL
@@ -17,6 +18,20 @@ namespace T_prog.DAL
         private string mPathOriginal;
         
         private string mPathEncrypted;
+
+        /// <summary>
+        /// 读取明文语言文件: JSON 数组, 每项 {"item": 编号, "text": 文本}
+        /// </summary>
+        public DAL_langRes(string path)
+        {
+            mPath = path;
+            mItems = new JavaScriptSerializer().Deserialize<List<langItem>>(File.ReadAllText(path, Encoding.UTF8));
+        }
+
+        public string getText(int item)
+        {
+            return mItems.Find(x => x.item == item)?.text;
+        }
 
     public class langItem
     {

@@ -1,0 +1,8 @@
+using System.Windows.Forms;
+
+namespace T_prog.USL
+{
+    public class ProgressBarEx : ProgressBar
+    {
+    }
+}
