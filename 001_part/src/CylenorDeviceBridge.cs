@@ -277,6 +277,15 @@ internal sealed class DeviceWorkerStopException : TimeoutException
     }
 }
 
+/// <summary>
+/// Device status codes that callers compare with DeviceBridgeException.Status; 9 is the device's timeout,
+/// J2534 ERR_TIMEOUT, which a poll answers when no data arrived this time.
+/// </summary>
+internal static class BridgeStatus
+{
+    internal const Int32 DeviceTimeout = 9;
+}
+
 internal sealed class DeviceBridgeException : Exception
 {
     /// <summary>

@@ -58,6 +58,7 @@ namespace T_prog.BLL
             COM_ERR_INIT = 0x0D,		//初始化失败
             COM_ERR_PID_NOT_SUPORT = 0x0E,//ECU不支持PID后缀
             COM_ERR_ECU_ADAPTER = 0x0F,		//适配器信号异常
+            sPrctWell = 0x10,		//独立应用已安装
 
             COM_ERR_WIRE_00 = 0xe0,		//canl canh兑换错误
             COM_ERR_WIRE_01 = 0xe1,		//canl canh 都接在canl上
