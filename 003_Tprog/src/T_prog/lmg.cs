@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.ComponentModel;
 using System.Threading;
 using System.Windows.Forms;
-using T_prog.DLL;
 using T_prog.BLL;
 using T_prog.DAL;
 using T_prog.USL;
@@ -11,7 +10,6 @@ using static prog.DLL.ConstStr;
 using prog.DLL;
 using prog.DAL;
 using System.Drawing;
-using T_prog.BLL.BLL_HELPS;
 using static T_prog.BLL.BLL_BoardApp;
 using System.Runtime.InteropServices;
 using Newtonsoft.Json.Linq;
@@ -52,12 +50,51 @@ namespace T_prog
         public ui_handle mUi_handle;
 
         public mainUI_msg mMainUI_Msg;
+        UpdateManager mUpdateManager;
+
+        public mainForm()
+        {
+            InitializeComponent();
+            mSynchronizationContext = SynchronizationContext.Current;
+            lb_deviceStatus.Text = Tooldal.com.isClose() ? "设备未连接" : "设备已连接";
+            initMsg();
+            mUpdateManager = new UpdateManager();
+        }
 
         private void initMsg()
         {
             mMainUI_Msg = new mainUI_msg("mainForm");
             mMainUI_Msg.addMsg(mainUI_msg.MSG_TYPE.UI_COM_INT1);
             mMainUI_Msg.addMsg(mainUI_msg.MSG_TYPE.UI_COM_INT0);
+            mMainUI_Msg.onMsg += mainMsg;
+        }
+
+        //界面消息记入 rtb_log
+        private void mainMsg(mainUI_msg.MSG_TYPE type, int data)
+        {
+            string text = type == mainUI_msg.MSG_TYPE.UI_COM_INT1 ? ((mainUI_msg.UI_COM_INT)data).ToString() : data.ToString();
+            mSynchronizationContext.Post(o => rtb_log.AppendText(type + ": " + text + "\r\n"), null);
+        }
+
+        private void mainForm_Load(object sender, EventArgs e)
+        {
+            m_InitDone = true;
+            mainUI_msg.sendMsg(mainUI_msg.MSG_TYPE.UI_COM_INT1, (int)mainUI_msg.UI_COM_INT.SYS_INIT_OVER);
+        }
+
+        private void tm_checkUpdata_Click(object sender, EventArgs e)
+        {
+            new updateForm().runCheckUpdates(mUpdateManager);
+        }
+
+        private void tm_updataRes_Click(object sender, EventArgs e)
+        {
+            new updateForm().runServerRes(mUpdateManager);
+        }
+
+        private void tm_updatasApp_Click(object sender, EventArgs e)
+        {
+            mUpdateManager.ForceUpdateApplication();
         }
 
 
@@ -130,6 +167,58 @@ namespace T_prog
         public delegate int CallbackDelegate(IntPtr value1, int value2);
 
         private IContainer components;
+
+        private void InitializeComponent()
+        {
+            this.menuStrip2 = new MenuStrip();
+            this.tm_help = new ToolStripMenuItem();
+            this.tm_checkUpdata = new ToolStripMenuItem();
+            this.tm_updataRes = new ToolStripMenuItem();
+            this.tm_updatasApp = new ToolStripMenuItem();
+            this.rtb_log = new RichTextBox();
+            this.lb_deviceStatus = new Label();
+            this.menuStrip2.SuspendLayout();
+            this.SuspendLayout();
+            // menuStrip2
+            this.menuStrip2.Items.AddRange(new ToolStripItem[] { this.tm_help });
+            this.menuStrip2.Name = "menuStrip2";
+            // tm_help
+            this.tm_help.DropDownItems.AddRange(new ToolStripItem[] { this.tm_checkUpdata, this.tm_updataRes, this.tm_updatasApp });
+            this.tm_help.Name = "tm_help";
+            this.tm_help.Text = "帮助";
+            // tm_checkUpdata
+            this.tm_checkUpdata.Name = "tm_checkUpdata";
+            this.tm_checkUpdata.Text = "检查更新";
+            this.tm_checkUpdata.Click += new EventHandler(this.tm_checkUpdata_Click);
+            // tm_updataRes
+            this.tm_updataRes.Name = "tm_updataRes";
+            this.tm_updataRes.Text = "更新资源";
+            this.tm_updataRes.Click += new EventHandler(this.tm_updataRes_Click);
+            // tm_updatasApp
+            this.tm_updatasApp.Name = "tm_updatasApp";
+            this.tm_updatasApp.Text = "更新程序";
+            this.tm_updatasApp.Click += new EventHandler(this.tm_updatasApp_Click);
+            // rtb_log
+            this.rtb_log.Dock = DockStyle.Fill;
+            this.rtb_log.Name = "rtb_log";
+            this.rtb_log.ReadOnly = true;
+            // lb_deviceStatus
+            this.lb_deviceStatus.Dock = DockStyle.Bottom;
+            this.lb_deviceStatus.Name = "lb_deviceStatus";
+            // mainForm
+            this.ClientSize = new Size(800, 500);
+            this.Controls.Add(this.rtb_log);
+            this.Controls.Add(this.lb_deviceStatus);
+            this.Controls.Add(this.menuStrip2);
+            this.MainMenuStrip = this.menuStrip2;
+            this.Name = "mainForm";
+            this.Text = ConstStr.appName;
+            this.Load += new EventHandler(this.mainForm_Load);
+            this.menuStrip2.ResumeLayout(false);
+            this.menuStrip2.PerformLayout();
+            this.ResumeLayout(false);
+            this.PerformLayout();
+        }
 
         private TabControl tb_mainCtrl;
 
