@@ -1,22 +1,22 @@
 /*
- * Numeric value holders for the VmRuntime interpreter, one class per numeric type, each wrapping a
- * single private field. Callers read the type through GetValueType and GetValueTypeCode, duplicate
- * a value with Copy, overwrite it with SetValue and read it back through the To* accessors, which
- * use plain casts outside any checked block. ConvertTo is the checked path. It boxes the value as
+ * Numeric value holders for the aai interpreter, one class per numeric type, each wrapping a
+ * single private field. Callers read the type through __nc57e3f627a2aaf38bbaa55b5 and __nd6e7e97bc9ea580e61f5a48c, duplicate
+ * a value with __n3621f36c4b023322c5d2f2f2, overwrite it with __n3bc2e2052a98dc05973af84e and read it back through the To* accessors, which
+ * use plain casts outside any checked block. D48C3229 is the checked path. It boxes the value as
  * the requested type, and when unsignedSource is set it first reads integer bits as unsigned, so a
  * negative value raises OverflowException where a signed read would not.
  */
 using System;
 
-public partial class VmRuntime
+public partial class aai
 {
-	private sealed partial class Int32Value : VmNumber
+	private sealed partial class aas : aar
 	{
 		/// <summary>
 		/// Pointer-sized targets are handled before the TypeCode switch because IntPtr and UIntPtr
 		/// map to TypeCode.Object.
 		/// </summary>
-		public override object ConvertTo(Type targetType, bool unsignedSource)
+		public override object D48C3229(Type targetType, bool unsignedSource)
 		{
 			if (targetType == typeof(IntPtr))
 			{
@@ -71,19 +71,24 @@ public partial class VmRuntime
 		}
 	}
 
-	private sealed partial class Int64Value : VmNumber
+	private sealed partial class aat : aar
 	{
+		public aat(long value)
+		{
+			this.fro = value;
+		}
+
 		/// <summary>
 		/// The stored 64-bit value that every accessor and conversion reads.
 		/// </summary>
 		private long fro;
 
-		public override Type GetValueType()
+		public override Type __nc57e3f627a2aaf38bbaa55b5()
 		{
 			return typeof(long);
 		}
 
-		public override TypeCode GetValueTypeCode()
+		public override TypeCode __nd6e7e97bc9ea580e61f5a48c()
 		{
 			return TypeCode.Int64;
 		}
@@ -91,88 +96,88 @@ public partial class VmRuntime
 		/// <summary>
 		/// This reinterprets the bits without a check, so -1 becomes 18446744073709551615.
 		/// </summary>
-		public override VmValue ToUnsignedValue()
+		public override aaq __n2c0c5925456f0ef674c5dcbd()
 		{
-			return new UInt64Value((ulong)this.fro);
+			return new abe((ulong)this.fro);
 		}
 
-		public override VmValue Copy()
+		public override aaq __n3621f36c4b023322c5d2f2f2()
 		{
-			return new Int64Value(this.fro);
+			return new aat(this.fro);
 		}
 
-		public override object GetBoxedValue()
+		public override object __n765d17d765e9bcab76fd708f()
 		{
 			return this.fro;
 		}
 
-		public override void SetValue(object value)
+		public override void __n3bc2e2052a98dc05973af84e(object value)
 		{
 			this.fro = Convert.ToInt64(value);
 		}
 
-		public override bool ToBoolean()
+		public override bool __nbe2b39663b21cdcdaca64e0d()
 		{
 			// Any nonzero value, negative ones included, counts as true.
 			return (ulong)this.fro > 0UL;
 		}
 
-		public override char ToChar()
+		public override char EDD0DFAF()
 		{
 			return (char)this.fro;
 		}
 
-		public override byte ToByte()
+		public override byte __n51522fc3e1d5b2d477472e35()
 		{
 			return (byte)this.fro;
 		}
 
-		public override sbyte ToSByte()
+		public override sbyte __nae6db5ca56a8712877e8e9db()
 		{
 			return (sbyte)this.fro;
 		}
 
-		public override short ToInt16()
+		public override short F70FAC08()
 		{
 			return (short)this.fro;
 		}
 
-		public override int ToInt32()
+		public override int F3B4B821()
 		{
 			return (int)this.fro;
 		}
 
-		public override long ToInt64()
+		public override long C4628010()
 		{
 			return this.fro;
 		}
 
-		public override ushort ToUInt16()
+		public override ushort CC107EB2()
 		{
 			return (ushort)this.fro;
 		}
 
-		public override uint ToUInt32()
+		public override uint __ndb5fc509ddcfd427abcb2279()
 		{
 			return (uint)this.fro;
 		}
 
-		public override ulong ToUInt64()
+		public override ulong __n3ebe931c9d54c81957f0303e()
 		{
 			return (ulong)this.fro;
 		}
 
-		public override float ToSingle()
+		public override float AB4B77F8()
 		{
 			return (float)this.fro;
 		}
 
-		public override double ToDouble()
+		public override double __n33f332db5fada3fded90ed63()
 		{
 			return this.fro;
 		}
 
-		public override IntPtr ToIntPtr()
+		public override IntPtr A956616B()
 		{
 			// On a 32-bit process, the value is first cut to its low 32 bits and sign-extended.
 			// This keeps the IntPtr(long) constructor from throwing on values beyond the int
@@ -185,17 +190,17 @@ public partial class VmRuntime
 			return new IntPtr(value);
 		}
 
-		public override UIntPtr ToUIntPtr()
+		public override UIntPtr __n17a5386d589d9be9160938b4()
 		{
 			if (UIntPtr.Size != 4)
 			{
 				return new UIntPtr((ulong)this.fro);
 			}
-			// Keeps only the low 32 bits on a 32-bit process, for the same reason as ToIntPtr.
+			// Keeps only the low 32 bits on a 32-bit process, for the same reason as A956616B.
 			return new UIntPtr((ulong)(uint)this.fro);
 		}
 
-		public override object ConvertTo(Type targetType, bool unsignedSource)
+		public override object D48C3229(Type targetType, bool unsignedSource)
 		{
 			if (targetType == typeof(IntPtr))
 			{
@@ -238,101 +243,106 @@ public partial class VmRuntime
 		}
 	}
 
-	private sealed partial class SingleValue : VmNumber
+	private sealed partial class aau : aar
 	{
+		public aau(float value)
+		{
+			this.frp = value;
+		}
+
 		/// <summary>
 		/// The stored single-precision value.
 		/// </summary>
 		private float frp;
 
-		public override Type GetValueType()
+		public override Type __nc57e3f627a2aaf38bbaa55b5()
 		{
 			return typeof(float);
 		}
 
-		public override TypeCode GetValueTypeCode()
+		public override TypeCode __nd6e7e97bc9ea580e61f5a48c()
 		{
 			return TypeCode.Single;
 		}
 
-		public override VmValue Copy()
+		public override aaq __n3621f36c4b023322c5d2f2f2()
 		{
-			return new SingleValue(this.frp);
+			return new aau(this.frp);
 		}
 
-		public override object GetBoxedValue()
+		public override object __n765d17d765e9bcab76fd708f()
 		{
 			return frp;
 		}
 
-		public override void SetValue(object value)
+		public override void __n3bc2e2052a98dc05973af84e(object value)
 		{
 			this.frp = Convert.ToSingle(value);
 		}
 
-		public override bool ToBoolean()
+		public override bool __nbe2b39663b21cdcdaca64e0d()
 		{
 			// Returns true for any nonzero value.
 			return Convert.ToBoolean(frp);
 		}
 
-		public override sbyte ToSByte()
+		public override sbyte __nae6db5ca56a8712877e8e9db()
 		{
 			return (sbyte)frp;
 		}
 
-		public override short ToInt16()
+		public override short F70FAC08()
 		{
 			return (short)this.frp;
 		}
 
-		public override int ToInt32()
+		public override int F3B4B821()
 		{
 			return (int)this.frp;
 		}
 
-		public override long ToInt64()
+		public override long C4628010()
 		{
 			return (long)frp;
 		}
 
-		public override char ToChar()
+		public override char EDD0DFAF()
 		{
 			// The value goes through ushort first, because char holds 16-bit code units.
 			return (char)(ushort)this.frp;
 		}
 
-		public override byte ToByte()
+		public override byte __n51522fc3e1d5b2d477472e35()
 		{
 			return (byte)this.frp;
 		}
 
-		public override ushort ToUInt16()
+		public override ushort CC107EB2()
 		{
 			return (ushort)this.frp;
 		}
 
-		public override uint ToUInt32()
+		public override uint __ndb5fc509ddcfd427abcb2279()
 		{
 			return (uint)this.frp;
 		}
 
-		public override ulong ToUInt64()
+		public override ulong __n3ebe931c9d54c81957f0303e()
 		{
 			return (ulong)frp;
 		}
 
-		public override float ToSingle()
+		public override float AB4B77F8()
 		{
 			return frp;
 		}
 
-		public override double ToDouble()
+		public override double __n33f332db5fada3fded90ed63()
 		{
 			return this.frp;
 		}
 
-		public override IntPtr ToIntPtr()
+		public override IntPtr A956616B()
 		{
 			if (IntPtr.Size != 4)
 			{
@@ -342,7 +352,7 @@ public partial class VmRuntime
 			return new IntPtr(value);
 		}
 
-		public override UIntPtr ToUIntPtr()
+		public override UIntPtr __n17a5386d589d9be9160938b4()
 		{
 			if (IntPtr.Size != 4)
 			{
@@ -355,7 +365,7 @@ public partial class VmRuntime
 		/// A checked cast from float truncates toward zero and throws only when the truncated value
 		/// is out of range. For example, 3.7f to Int32 gives 3, and 300.9f to Byte throws.
 		/// </summary>
-		public override object ConvertTo(Type targetType, bool unsignedSource)
+		public override object D48C3229(Type targetType, bool unsignedSource)
 		{
 			if (targetType == typeof(IntPtr))
 			{
@@ -393,7 +403,7 @@ public partial class VmRuntime
 		}
 	}
 
-	private sealed partial class DoubleValue : VmNumber
+	private sealed partial class aav : aar
 	{
 		private double frq;
 
@@ -401,100 +411,100 @@ public partial class VmRuntime
 		/// The only way to set the initial value; it is stored as given, including NaN and
 		/// infinities.
 		/// </summary>
-		public DoubleValue(double value)
+		public aav(double value)
 		{
 			frq = value;
 		}
 
-		public override Type GetValueType()
+		public override Type __nc57e3f627a2aaf38bbaa55b5()
 		{
 			return typeof(double);
 		}
 
-		public override TypeCode GetValueTypeCode()
+		public override TypeCode __nd6e7e97bc9ea580e61f5a48c()
 		{
 			return TypeCode.Double;
 		}
 
-		public override VmValue Copy()
+		public override aaq __n3621f36c4b023322c5d2f2f2()
 		{
-			return new DoubleValue(frq);
+			return new aav(frq);
 		}
 
-		public override object GetBoxedValue()
+		public override object __n765d17d765e9bcab76fd708f()
 		{
 			return frq;
 		}
 
-		public override void SetValue(object value)
+		public override void __n3bc2e2052a98dc05973af84e(object value)
 		{
 			// Unlike the other classes, this unboxes directly instead of calling Convert. A boxed
 			// int throws InvalidCastException, and null throws NullReferenceException.
 			this.frq = (double)value;
 		}
 
-		public override bool ToBoolean()
+		public override bool __nbe2b39663b21cdcdaca64e0d()
 		{
 			// Returns true for any nonzero value.
 			return Convert.ToBoolean(this.frq);
 		}
 
-		public override sbyte ToSByte()
+		public override sbyte __nae6db5ca56a8712877e8e9db()
 		{
 			return (sbyte)this.frq;
 		}
 
-		public override short ToInt16()
+		public override short F70FAC08()
 		{
 			return (short)this.frq;
 		}
 
-		public override int ToInt32()
+		public override int F3B4B821()
 		{
 			return (int)this.frq;
 		}
 
-		public override long ToInt64()
+		public override long C4628010()
 		{
 			return (long)frq;
 		}
 
-		public override char ToChar()
+		public override char EDD0DFAF()
 		{
 			return (char)(ushort)frq;
 		}
 
-		public override byte ToByte()
+		public override byte __n51522fc3e1d5b2d477472e35()
 		{
 			return (byte)this.frq;
 		}
 
-		public override ushort ToUInt16()
+		public override ushort CC107EB2()
 		{
 			return (ushort)frq;
 		}
 
-		public override uint ToUInt32()
+		public override uint __ndb5fc509ddcfd427abcb2279()
 		{
 			return (uint)frq;
 		}
 
-		public override ulong ToUInt64()
+		public override ulong __n3ebe931c9d54c81957f0303e()
 		{
 			return (ulong)frq;
 		}
 
-		public override float ToSingle()
+		public override float AB4B77F8()
 		{
 			return (float)frq;
 		}
 
-		public override double ToDouble()
+		public override double __n33f332db5fada3fded90ed63()
 		{
 			return frq;
 		}
 
-		public override IntPtr ToIntPtr()
+		public override IntPtr A956616B()
 		{
 			if (IntPtr.Size != 4)
 			{
@@ -506,7 +516,7 @@ public partial class VmRuntime
 			return new IntPtr(value);
 		}
 
-		public override UIntPtr ToUIntPtr()
+		public override UIntPtr __n17a5386d589d9be9160938b4()
 		{
 			if (IntPtr.Size != 4)
 			{

@@ -11,6 +11,33 @@ using System.Reflection;
 public partial class aai
 {
     /// <summary>
+    /// The type code a binary operation runs at. A pointer operand gives its own UInt32 or UInt64
+    /// code; otherwise the wider kind wins in the order Double, Single, Int64, Int32, as in fkg.
+    /// Any other pair gives the left code, which the operators reject.
+    /// </summary>
+    private static TypeCode fjx(aaq left, aaq right)
+    {
+        TypeCode leftType = left.__nd6e7e97bc9ea580e61f5a48c();
+        TypeCode rightType = right.__nd6e7e97bc9ea580e61f5a48c();
+        if (left is abg)
+        {
+            return leftType;
+        }
+        if (right is abg)
+        {
+            return rightType;
+        }
+        foreach (TypeCode code in new[] { TypeCode.Double, TypeCode.Single, TypeCode.Int64, TypeCode.Int32 })
+        {
+            if (leftType == code || rightType == code)
+            {
+                return code;
+            }
+        }
+        return leftType;
+    }
+
+    /// <summary>
     /// Bitwise OR; the type code that fjx chooses for the pair decides whether both operands are
     /// read as int or as long.
     /// </summary>

@@ -12,6 +12,137 @@
 using System;
 using System.Reflection;
 public partial class aai {
+    /// <summary>
+    /// Base of every holder. A member a holder does not override answers here: the type code, the
+    /// truth test, the unsigned reading, the int form and D48C3229 come from the stack value that
+    /// __n31758162d0c2d03cf9bacc53 gives; the narrower forms cut the int form and the wider and
+    /// floating forms widen the long form, with plain casts. A stack value has no other value to
+    /// ask, so there these members throw InvalidOperationException, as the operators do.
+    /// </summary>
+    private abstract class aaq {
+        public abstract Type __nc57e3f627a2aaf38bbaa55b5();
+        public abstract aai.aaq __n3621f36c4b023322c5d2f2f2();
+        public abstract object __n765d17d765e9bcab76fd708f();
+        public abstract void __n3bc2e2052a98dc05973af84e(object value);
+        public abstract aai.aar __n31758162d0c2d03cf9bacc53();
+        private aai.aar fsl() {
+            aai.aar value = this.__n31758162d0c2d03cf9bacc53();
+            if ((object) value == (object) this)
+                throw new InvalidOperationException();
+            return value;
+        }
+        public virtual TypeCode __nd6e7e97bc9ea580e61f5a48c() {
+            return this.fsl().__nd6e7e97bc9ea580e61f5a48c();
+        }
+        public virtual bool __nbe2b39663b21cdcdaca64e0d() {
+            return this.fsl().__nbe2b39663b21cdcdaca64e0d();
+        }
+        public virtual aai.aaq __n2c0c5925456f0ef674c5dcbd() {
+            return this.fsl().__n2c0c5925456f0ef674c5dcbd();
+        }
+        /// <summary>
+        /// True only for the abk holders, which pass their calls on to another holder.
+        /// </summary>
+        public virtual bool __nccfe636c61669ac083804dd4() {
+            return false;
+        }
+        public virtual int F3B4B821() {
+            return this.fsl().F3B4B821();
+        }
+        public virtual sbyte __nae6db5ca56a8712877e8e9db() {
+            return (sbyte) this.F3B4B821();
+        }
+        public virtual byte __n51522fc3e1d5b2d477472e35() {
+            return (byte) this.F3B4B821();
+        }
+        public virtual short F70FAC08() {
+            return (short) this.F3B4B821();
+        }
+        public virtual ushort CC107EB2() {
+            return (ushort) this.F3B4B821();
+        }
+        public virtual char EDD0DFAF() {
+            return (char) this.F3B4B821();
+        }
+        public virtual uint __ndb5fc509ddcfd427abcb2279() {
+            return (uint) this.F3B4B821();
+        }
+        public virtual long C4628010() {
+            return (long) this.F3B4B821();
+        }
+        public virtual ulong __n3ebe931c9d54c81957f0303e() {
+            return (ulong) this.C4628010();
+        }
+        public virtual float AB4B77F8() {
+            return (float) this.C4628010();
+        }
+        public virtual double __n33f332db5fada3fded90ed63() {
+            return (double) this.C4628010();
+        }
+        public virtual IntPtr A956616B() {
+            if (IntPtr.Size == 4) return new IntPtr(this.F3B4B821());
+            return new IntPtr(this.C4628010());
+        }
+        public virtual UIntPtr __n17a5386d589d9be9160938b4() {
+            if (IntPtr.Size == 4) return new UIntPtr(this.__ndb5fc509ddcfd427abcb2279());
+            return new UIntPtr(this.__n3ebe931c9d54c81957f0303e());
+        }
+        public virtual object D48C3229(Type targetType, bool asUnsigned) {
+            return this.fsl().D48C3229(targetType, asUnsigned);
+        }
+    }
+    /// <summary>
+    /// Base of the stack values, each its own underlying value. The type code is Object unless the
+    /// holder reports another, and a value with no unsigned form, such as a float, is its own.
+    /// </summary>
+    private abstract class aar : aai.aaq {
+        public override aai.aar __n31758162d0c2d03cf9bacc53() {
+            return this;
+        }
+        public override TypeCode __nd6e7e97bc9ea580e61f5a48c() {
+            return TypeCode.Object;
+        }
+        public override aai.aaq __n2c0c5925456f0ef674c5dcbd() {
+            return this;
+        }
+    }
+    /// <summary>
+    /// The other half of aas. Only F3B4B821 is overridden among the integer forms; the others come
+    /// from the aaq defaults, which cast this int.
+    /// </summary>
+    private sealed partial class aas : aai.aar {
+        private int frn;
+        public aas(int value) {
+            this.frn = value;
+        }
+        public override Type __nc57e3f627a2aaf38bbaa55b5() {
+            return typeof(int);
+        }
+        public override TypeCode __nd6e7e97bc9ea580e61f5a48c() {
+            return TypeCode.Int32;
+        }
+        public override aai.aaq __n3621f36c4b023322c5d2f2f2() {
+            return (aai.aaq) new aai.aas(this.frn);
+        }
+        public override object __n765d17d765e9bcab76fd708f() {
+            return (object) this.frn;
+        }
+        public override void __n3bc2e2052a98dc05973af84e(object value) {
+            this.frn = Convert.ToInt32(value);
+        }
+        public override bool __nbe2b39663b21cdcdaca64e0d() {
+            return this.frn != 0;
+        }
+        /// <summary>
+        /// Reinterprets the bits as a uint holder, so -1 becomes 4294967295.
+        /// </summary>
+        public override aai.aaq __n2c0c5925456f0ef674c5dcbd() {
+            return (aai.aaq) new aai.abd((uint) this.frn);
+        }
+        public override int F3B4B821() {
+            return this.frn;
+        }
+    }
     private sealed partial class aav : aai.aar {
         /// <summary>
         /// Converts frq to the requested type with checked casts, so a value outside the target
@@ -65,6 +196,9 @@ public partial class aai {
         /// false.
         /// </summary>
         private string frr;
+        public aaw(string value) {
+            this.frr = value;
+        }
         public override Type __nc57e3f627a2aaf38bbaa55b5() {
             return typeof(string);
         }
@@ -151,6 +285,9 @@ public partial class aai {
         /// wraps for values above 32767.
         /// </summary>
         private ushort frt;
+        public aay(ushort value) {
+            this.frt = value;
+        }
         public override Type __nc57e3f627a2aaf38bbaa55b5() {
             return typeof(ushort);
         }
@@ -193,6 +330,9 @@ public partial class aai {
         /// false.
         /// </summary>
         private bool fru;
+        public aaz(bool value) {
+            this.fru = value;
+        }
         public override Type __nc57e3f627a2aaf38bbaa55b5() {
             return typeof(bool);
         }
@@ -221,6 +361,9 @@ public partial class aai {
         /// Holds a UTF-16 code unit. The numeric forms come from its code point value.
         /// </summary>
         private char frv;
+        public aba(char value) {
+            this.frv = value;
+        }
         public override Type __nc57e3f627a2aaf38bbaa55b5() {
             return typeof(char);
         }
@@ -265,6 +408,9 @@ public partial class aai {
         /// negative.
         /// </summary>
         private byte frw;
+        public abb(byte value) {
+            this.frw = value;
+        }
         public override Type __nc57e3f627a2aaf38bbaa55b5() {
             return typeof(byte);
         }
@@ -308,6 +454,9 @@ public partial class aai {
         /// the sign-extended bits.
         /// </summary>
         private sbyte frx;
+        public abc(sbyte value) {
+            this.frx = value;
+        }
         public override Type __nc57e3f627a2aaf38bbaa55b5() {
             return typeof(sbyte);
         }
@@ -350,6 +499,9 @@ public partial class aai {
         /// Holds a uint. The int form it passes on reinterprets the top bit as a sign.
         /// </summary>
         private uint fry;
+        public abd(uint value) {
+            this.fry = value;
+        }
         public override Type __nc57e3f627a2aaf38bbaa55b5() {
             return typeof(uint);
         }
@@ -391,6 +543,9 @@ public partial class aai {
         /// Holds a ulong. Unlike the narrower holders it widens to long, so all 64 bits are kept.
         /// </summary>
         private ulong frz;
+        public abe(ulong value) {
+            this.frz = value;
+        }
         public override Type __nc57e3f627a2aaf38bbaa55b5() {
             return typeof(ulong);
         }
@@ -440,6 +595,9 @@ public partial class aai {
         /// Holds any object reference with no conversion, and null is allowed.
         /// </summary>
         private object fsa;
+        public abf(object value) {
+            this.fsa = value;
+        }
         public override Type __nc57e3f627a2aaf38bbaa55b5() {
             return typeof(object);
         }
@@ -469,6 +627,10 @@ public partial class aai {
         private object fsb;
         private Type fsc;
         private aai.aaq fsd;
+        public abg(object value, Type type) {
+            this.fsc = type;
+            this.__n3bc2e2052a98dc05973af84e(value);
+        }
         /// <summary>
         /// Unboxes a boxed pointer with Pointer.Unbox and stores its address in a holder as wide as
         /// the process pointer: aas for a 4-byte IntPtr, aat otherwise. A null value gives address
@@ -556,6 +718,9 @@ public partial class aai {
         /// Holds a boxed value type or null.
         /// </summary>
         private object fsg;
+        public abh(object value) {
+            this.fsg = value;
+        }
         public override Type __nc57e3f627a2aaf38bbaa55b5() {
             return typeof(ValueType);
         }
@@ -578,6 +743,9 @@ public partial class aai {
         /// Holds any array, whatever its element type or rank, or null.
         /// </summary>
         private Array fsh;
+        public abj(Array value) {
+            this.fsh = value;
+        }
         public override Type __nc57e3f627a2aaf38bbaa55b5() {
             return typeof(Array);
         }
@@ -611,6 +779,9 @@ public partial class aai {
         /// directly.
         /// </summary>
         private aai.aaq fsi;
+        public abl(aai.aaq value) {
+            this.fsi = value;
+        }
         public override Type __nc57e3f627a2aaf38bbaa55b5() {
             return this.fsi.__nc57e3f627a2aaf38bbaa55b5();
         }
@@ -637,6 +808,10 @@ public partial class aai {
         /// </summary>
         private aai.aaq fsj;
         private aai.aaq fsk;
+        public abm(aai.aaq fsj, aai.aaq fsk) {
+            this.fsj = fsj;
+            this.fsk = fsk;
+        }
         public override Type __nc57e3f627a2aaf38bbaa55b5() {
             return this.fsj.__nc57e3f627a2aaf38bbaa55b5();
         }
