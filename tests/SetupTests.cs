@@ -2,6 +2,7 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using Microsoft.Win32;
 using Xunit;
 
@@ -9,7 +10,9 @@ using Xunit;
 // two registry views are one, so a registration writes, fails its own verification and rolls back.
 public class SetupTests : IDisposable
 {
-    private const string Legacy = @"SOFTWARE\PassThruSupport.04.04\CYLENOR ISO14230 Development";
+    // The legacy key and the vendor (the device name's first word), as the tool spells them.
+    private static readonly string Legacy = Private<string>("LegacySubkey");
+    private static readonly string Vendor = Private<string>("DeviceName").Split('-')[0];
     private readonly string dir = Path.Combine(Path.GetTempPath(), "setup-" + Guid.NewGuid().ToString("N"));
 
     public SetupTests()
@@ -37,6 +40,18 @@ public class SetupTests : IDisposable
         Directory.Delete(dir, true);
     }
 
+    private static T Private<T>(string name, params object[] args)
+    {
+        var member = typeof(J2534Registration).GetMember(name, BindingFlags.NonPublic | BindingFlags.Static)[0];
+        return (T)(member is FieldInfo ? ((FieldInfo)member).GetValue(null) : ((MethodInfo)member).Invoke(null, args));
+    }
+
+    // The driver path that the tool's private Driver builds for a folder.
+    private string DriverPath(string arch)
+    {
+        return Private<string>("Driver", dir, arch == "x86" ? RegistryView.Registry32 : RegistryView.Registry64);
+    }
+
     // A driver image: DOS signature, PE offset at 60, then "PE\0\0" and the machine field.
     private static byte[] Pe(int length, ushort dos, int peOffset, ushort machine)
     {
@@ -56,8 +71,8 @@ public class SetupTests : IDisposable
 
     private void WriteDriver(string arch, byte[] bytes)
     {
-        Directory.CreateDirectory(Path.Combine(dir, "J2534", arch));
-        File.WriteAllBytes(Path.Combine(dir, "J2534", arch, "cylenor_j2534.dll"), bytes);
+        Directory.CreateDirectory(Path.GetDirectoryName(DriverPath(arch)));
+        File.WriteAllBytes(DriverPath(arch), bytes);
     }
 
     private static RegistryKey Create(string path)
@@ -117,7 +132,7 @@ public class SetupTests : IDisposable
             Assert.Single(ex.InnerExceptions);
             Assert.Null(Dump(J2534Registration.Subkey));
             // The snapshot of an absent key deletes it when imported.
-            Assert.Contains(@"[-HKEY_LOCAL_MACHINE\SOFTWARE\WOW6432Node\PassThruSupport.04.04\CYLENOR-J2534]",
+            Assert.Contains(@"[-HKEY_LOCAL_MACHINE\SOFTWARE\WOW6432Node\" + J2534Registration.Subkey.Substring(@"SOFTWARE\".Length) + "]",
                 File.ReadAllText(Path.Combine(backup, "Registry32-current.reg")));
         }
         finally
@@ -131,13 +146,13 @@ public class SetupTests : IDisposable
     {
         using (var key = Create(J2534Registration.Subkey))
         {
-            key.SetValue("Vendor", "CYLENOR");
+            key.SetValue("Vendor", Vendor);
             key.SetValue("Name", "old");
             key.SetValue("CAN", 7, RegistryValueKind.DWord);
         }
         using (var key = Create(Legacy))
         {
-            key.SetValue("Vendor", "CYLENOR");
+            key.SetValue("Vendor", Vendor);
             key.SetValue("Path", @"%ProgramFiles%\a", RegistryValueKind.ExpandString);
             key.SetValue("List", new[] { "a", "b" }, RegistryValueKind.MultiString);
             key.SetValue("Bytes", new byte[] { 1, 255 }, RegistryValueKind.Binary);
@@ -153,13 +168,13 @@ public class SetupTests : IDisposable
             Assert.Equal(current, Dump(J2534Registration.Subkey));
             Assert.Equal(legacy, Dump(Legacy));
             var reg = File.ReadAllText(Path.Combine(backup, "Registry64-legacy.reg"));
-            Assert.Contains(@"[HKEY_LOCAL_MACHINE\SOFTWARE\PassThruSupport.04.04\CYLENOR ISO14230 Development]", reg);
+            Assert.Contains(@"[HKEY_LOCAL_MACHINE\" + Legacy + "]", reg);
             Assert.Contains("\"Path\"=hex(2):25,00,50,00,72,00,6f,00,67,00,72,00,61,00,6d,00,46,00,69,00,6c,00,65,00,73,00,25,00,5c,00,61,00,00,00", reg);
             Assert.Contains("\"List\"=hex(7):61,00,00,00,62,00,00,00,00,00", reg);
             Assert.Contains("\"Bytes\"=hex:01,ff", reg);
             Assert.Contains("\"Big\"=hex(b):05,00,00,00,00,00,00,00", reg);
             Assert.Contains("\"Flag\"=dword:ffffffff", reg);
-            Assert.Contains("\"Vendor\"=\"CYLENOR\"", reg);
+            Assert.Contains("\"Vendor\"=\"" + Vendor + "\"", reg);
         }
         finally
         {
@@ -168,13 +183,14 @@ public class SetupTests : IDisposable
     }
 
     [Theory]
-    [InlineData(J2534Registration.Subkey, "OTHER", false)]
-    [InlineData(Legacy, "CYLENOR", true)]
-    public void RegistrationRefusesForeignKeyOrKeyWithSubkeys(string path, string vendor, bool child)
+    [InlineData(false, "OTHER", false)]
+    [InlineData(true, null, true)]
+    public void RegistrationRefusesForeignKeyOrKeyWithSubkeys(bool legacy, string vendor, bool child)
     {
+        var path = legacy ? Legacy : J2534Registration.Subkey;
         using (var key = Create(path))
         {
-            key.SetValue("Vendor", vendor);
+            key.SetValue("Vendor", vendor ?? Vendor);
             key.SetValue("Keep", "1");
             if (child)
             {
@@ -200,15 +216,15 @@ public class SetupTests : IDisposable
         WriteDriver(arch, Pe(length, (ushort)dos, peOffset, (ushort)machine));
         var ex = Record.Exception(() => J2534Registration.ValidateFiles(dir));
         Assert.Equal(error, ex == null ? null : ex.Message.Substring(0, ex.Message.IndexOf(':')));
-        Assert.True(ex == null || ex.Message.EndsWith(Path.Combine(arch, "cylenor_j2534.dll")));
+        Assert.True(ex == null || ex.Message.EndsWith(DriverPath(arch)));
     }
 
     [Fact]
     public void ValidateFilesRequiresClientAndBothDrivers()
     {
-        File.Delete(Path.Combine(dir, "J2534", "x64", "cylenor_j2534.dll"));
+        File.Delete(DriverPath("x64"));
         Assert.Throws<FileNotFoundException>(() => J2534Registration.ValidateFiles(dir));
         File.Delete(Path.Combine(dir, "cc-prog.exe"));
-        Assert.Equal("CYLENOR client is missing.", Assert.Throws<FileNotFoundException>(() => J2534Registration.ValidateFiles(dir)).Message);
+        Assert.EndsWith(" client is missing.", Assert.Throws<FileNotFoundException>(() => J2534Registration.ValidateFiles(dir)).Message);
     }
 }

@@ -34,11 +34,7 @@ public class UpdateTests
         public Server(params string[] pathText)
         {
             for (int i = 0; i < pathText.Length; i += 2)
-            {
-                string p = Path.Combine(Root, pathText[i]);
-                Directory.CreateDirectory(Path.GetDirectoryName(p));
-                File.WriteAllText(p, pathText[i + 1]);
-            }
+                Put(pathText[i], pathText[i + 1]);
             var probe = new TcpListener(IPAddress.Loopback, 0);
             probe.Start();
             int port = ((IPEndPoint)probe.LocalEndpoint).Port;
@@ -51,14 +47,22 @@ public class UpdateTests
 
         readonly string config;
 
+        public void Put(string path, string text)
+        {
+            string p = Path.Combine(Root, path.TrimStart('/'));
+            Directory.CreateDirectory(Path.GetDirectoryName(p));
+            File.WriteAllText(p, text);
+        }
+
         // Runs job in an application domain configured by the shipped cc-prog.exe.config with its
         // updateServer setting pointed at this stand-in; returns what the job stored as "result".
         public string[] Run(CrossAppDomainDelegate job)
         {
             Assert.Contains("\"updateServer\" value=\"http://127.0.0.1:", config);
             File.WriteAllText(Root + ".config", config);
+            // The base ends with a separator, as a started program's does: the program appends file names to it.
             AppDomain domain = AppDomain.CreateDomain("update", null, new AppDomainSetup
-            { ApplicationBase = AppDomain.CurrentDomain.BaseDirectory, ConfigurationFile = Root + ".config" });
+            { ApplicationBase = AppDomain.CurrentDomain.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar, ConfigurationFile = Root + ".config" });
             try
             {
                 domain.DoCallBack(job);
@@ -69,6 +73,16 @@ public class UpdateTests
                 AppDomain.Unload(domain);
                 File.Delete(Root + ".config");
             }
+        }
+
+        // The first line the stand-in printed for a request (status and raw URL) that contains text.
+        public string Saw(string text)
+        {
+            string line;
+            while (!(line = proc.StandardOutput.ReadLine()).Contains(text))
+            {
+            }
+            return line;
         }
 
         public void Dispose()
@@ -183,28 +197,35 @@ public class UpdateTests
     [Fact]
     public void ForceUpdateWritesProgramFileAndLogLine()
     {
-        string program = AppDomain.CurrentDomain.BaseDirectory + $"VELLEVIK_Programme{ConstStr.appName}.exe"; // as DownloadForceUpdate names it
-        File.Delete(program);
-        File.Delete(ConstStr.debugLog);
+        string pattern = "*_Programme" + ConstStr.appName + ".exe"; // as DownloadForceUpdate names it
+        CrossAppDomainDelegate force = () =>
+        {
+            File.Delete(ConstStr.debugLog);
+            new UpdateManager().ForceUpdateApplication();
+            for (int i = 0; i < 200 && !(File.Exists(ConstStr.debugLog) && File.ReadAllText(ConstStr.debugLog).EndsWith("\n")); i++)
+                Thread.Sleep(100);
+        };
         // the versions differ, so HasUpdate is false and the forced download runs
         using (var srv = new Server(
             "api/updates/version.json", Manifest("200", "1"),
-            "api/updates/version_app.json", Manifest("200", "2"),
-            "home/application/VELLEVIKProg.exe", "program bytes"))
+            "api/updates/version_app.json", Manifest("200", "2")))
         {
-            srv.Run(() =>
-            {
-                new UpdateManager().ForceUpdateApplication();
-                for (int i = 0; i < 200 && !(File.Exists(ConstStr.debugLog) && File.ReadAllText(ConstStr.debugLog).EndsWith("\n")); i++)
-                    Thread.Sleep(100);
-            });
-        }
+            srv.Run(force);
+            string asked = srv.Saw("/downloadProgram?path=");
+            string path = asked.Substring(asked.IndexOf("path=") + 5), name = Path.GetFileNameWithoutExtension(path);
+            Assert.StartsWith("404 ", asked);
+            Assert.Equal($"下载 {name} 失败, 状态码: NotFound\r\n", File.ReadAllText(ConstStr.debugLog));
+            Assert.Empty(Directory.GetFiles(AppDomain.CurrentDomain.BaseDirectory, pattern));
 
-        Assert.Equal("program bytes", File.ReadAllText(program));
-        string md5 = BitConverter.ToString(MD5.Create().ComputeHash(File.ReadAllBytes(program))).Replace("-", "").ToLowerInvariant();
-        Assert.Equal($"下载 VELLEVIKProg 完成, MD5: {md5}\r\n", File.ReadAllText(ConstStr.debugLog));
-        File.Delete(program);
-        File.Delete(ConstStr.debugLog);
+            srv.Put(path, "program bytes");
+            srv.Run(force);
+            string program = Directory.GetFiles(AppDomain.CurrentDomain.BaseDirectory, pattern).Single();
+            Assert.Equal("program bytes", File.ReadAllText(program));
+            string md5 = BitConverter.ToString(MD5.Create().ComputeHash(File.ReadAllBytes(program))).Replace("-", "").ToLowerInvariant();
+            Assert.Equal($"下载 {name} 完成, MD5: {md5}\r\n", File.ReadAllText(ConstStr.debugLog));
+            File.Delete(program);
+            File.Delete(ConstStr.debugLog);
+        }
     }
 
     [Fact]

@@ -30,7 +30,7 @@ using System.Threading.Tasks;
 
 internal sealed class PassThruHost
 {
-    private const String PipeName = "cylenor_j2534";
+    private const String PipeName = "j2534";
     private const UInt32 Diagnostics = 0x10000;
     private readonly Dictionary<UInt32, VehicleSession> channels = new Dictionary<UInt32, VehicleSession>();
     private CylenorDeviceBridge bridge;

@@ -4,7 +4,7 @@ namespace prog.DLL
     {
         public const string appName = "cc-prog";
         public static readonly string debugLog = System.IO.Path.Combine(System.AppDomain.CurrentDomain.BaseDirectory, "debug.log");
-        public const string vellevikUpdate_fileName = "VELLEVIKUpdate.exe";
+        public const string vellevikUpdate_fileName = "Update.exe";
 
         public static class GLS_TYPE_FID
         {
