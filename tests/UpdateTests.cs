@@ -19,14 +19,14 @@ using Xunit;
 [Collection("WinForms")]
 public class UpdateTests
 {
-    static string InApp(string path) => Path.Combine(AppDomain.CurrentDomain.BaseDirectory, path);
+    internal static string InApp(string path) => Path.Combine(AppDomain.CurrentDomain.BaseDirectory, path);
 
-    static string Manifest(string code, string version, params string[] urlDest) =>
+    internal static string Manifest(string code, string version, params string[] urlDest) =>
         $"{{\"code\":\"{code}\",\"version\":\"{version}\",\"files\":[" +
         string.Join(",", Enumerable.Range(0, urlDest.Length / 2).Select(i => $"{{\"url\":\"{urlDest[2 * i]}\",\"destinationPath\":\"{urlDest[2 * i + 1]}\"}}")) + "]}";
 
     // Runs the stand-in on a free port over a temporary folder.
-    sealed class Server : IDisposable
+    internal sealed class Server : IDisposable
     {
         public readonly string Root = Path.Combine(Path.GetTempPath(), "upd_srv_" + Guid.NewGuid().ToString("N"));
         readonly Process proc;
@@ -95,8 +95,14 @@ public class UpdateTests
         }
     }
 
-    // Opens the update window, runs the job in it and answers every message box as a user would
-    // (Yes, or OK where it only informs). Returns the window's list lines.
+    // A timer's tick: answers every open message box as a user would (Yes, or OK where it only informs).
+    internal static void AnswerDialogs(object sender, EventArgs e)
+    {
+        foreach (Form box in Application.OpenForms.Cast<Form>().Where(f => f.GetType().Name.Contains("MessageBox")).ToArray())
+            box.Controls.OfType<Button>().First(b => b.Text.Replace("&", "") == "Yes" || b.Text == "OK").PerformClick();
+    }
+
+    // Opens the update window, runs the job in it and answers its message boxes. Returns the window's list lines.
     static string[] RunInWindow(Func<updateForm, Task> job)
     {
         lmg.lm = new LanguageManager();
@@ -104,11 +110,7 @@ public class UpdateTests
         using (var form = new updateForm())
         using (var answer = new System.Windows.Forms.Timer { Interval = 100 })
         {
-            answer.Tick += (s, e) =>
-            {
-                foreach (Form box in Application.OpenForms.Cast<Form>().Where(f => f.GetType().Name.Contains("MessageBox")).ToArray())
-                    box.Controls.OfType<Button>().First(b => b.Text.Replace("&", "") == "Yes" || b.Text == "OK").PerformClick();
-            };
+            answer.Tick += AnswerDialogs;
             form.Shown += async (s, e) =>
             {
                 answer.Start();

@@ -76,9 +76,11 @@ namespace T_prog
             mSynchronizationContext.Post(o => rtb_log.AppendText(type + ": " + text + "\r\n"), null);
         }
 
-        private void mainForm_Load(object sender, EventArgs e)
+        private async void mainForm_Load(object sender, EventArgs e)
         {
             m_InitDone = true;
+            await new updateForm().runServerRes(mUpdateManager);    //启动时先检查资源更新, 完成后再发送 SYS_INIT_OVER
+            m_checkUpdataIsDone = true;
             mainUI_msg.sendMsg(mainUI_msg.MSG_TYPE.UI_COM_INT1, (int)mainUI_msg.UI_COM_INT.SYS_INIT_OVER);
         }
 
