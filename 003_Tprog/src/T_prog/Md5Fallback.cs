@@ -120,38 +120,38 @@ namespace T_prog
                     uint d = _d;
 
                     a = Step(a, b, c, d, x[0], 7U, 0xd76aa478U, P => (d ^ (b & (c ^ d))));
-                    d = Step(d, a, b, c, x[1], 12U, 0xe8c7b756U, P => (c ^ (d & (b ^ c))));
-                    c = Step(c, d, a, b, x[2], 17U, 0x242070dbU, P => (b ^ (c & (a ^ b))));
-                    b = Step(b, c, d, a, x[3], 22U, 0xc1bdceeeU, P => (a ^ (b & (d ^ a))));
+                    d = Step(d, a, b, c, x[1], 12U, 0xe8c7b756U, P => (c ^ (a & (b ^ c))));
+                    c = Step(c, d, a, b, x[2], 17U, 0x242070dbU, P => (b ^ (d & (a ^ b))));
+                    b = Step(b, c, d, a, x[3], 22U, 0xc1bdceeeU, P => (a ^ (c & (d ^ a))));
                     a = Step(a, b, c, d, x[4], 7U, 0xf57c0fafU, P => (d ^ (b & (c ^ d))));
-                    d = Step(d, a, b, c, x[5], 12U, 0x4787c62aU, P => (c ^ (d & (b ^ c))));
-                    c = Step(c, d, a, b, x[6], 17U, 0xa8304613U, P => (b ^ (c & (a ^ b))));
-                    b = Step(b, c, d, a, x[7], 22U, 0xfd469501U, P => (a ^ (b & (d ^ a))));
+                    d = Step(d, a, b, c, x[5], 12U, 0x4787c62aU, P => (c ^ (a & (b ^ c))));
+                    c = Step(c, d, a, b, x[6], 17U, 0xa8304613U, P => (b ^ (d & (a ^ b))));
+                    b = Step(b, c, d, a, x[7], 22U, 0xfd469501U, P => (a ^ (c & (d ^ a))));
                     a = Step(a, b, c, d, x[8], 7U, 0x698098d8U, P => (d ^ (b & (c ^ d))));
-                    d = Step(d, a, b, c, x[9], 12U, 0x8b44f7afU, P => (c ^ (d & (b ^ c))));
-                    c = Step(c, d, a, b, x[10], 17U, 0xffff5bb1U, P => (b ^ (c & (a ^ b))));
-                    b = Step(b, c, d, a, x[11], 22U, 0x895cd7beU, P => (a ^ (b & (d ^ a))));
+                    d = Step(d, a, b, c, x[9], 12U, 0x8b44f7afU, P => (c ^ (a & (b ^ c))));
+                    c = Step(c, d, a, b, x[10], 17U, 0xffff5bb1U, P => (b ^ (d & (a ^ b))));
+                    b = Step(b, c, d, a, x[11], 22U, 0x895cd7beU, P => (a ^ (c & (d ^ a))));
                     a = Step(a, b, c, d, x[12], 7U, 0x6b901122U, P => (d ^ (b & (c ^ d))));
-                    d = Step(d, a, b, c, x[13], 12U, 0xfd987193U, P => (c ^ (d & (b ^ c))));
-                    c = Step(c, d, a, b, x[14], 17U, 0xa679438eU, P => (b ^ (c & (a ^ b))));
-                    b = Step(b, c, d, a, x[15], 22U, 0x49b40821U, P => (a ^ (b & (d ^ a))));
+                    d = Step(d, a, b, c, x[13], 12U, 0xfd987193U, P => (c ^ (a & (b ^ c))));
+                    c = Step(c, d, a, b, x[14], 17U, 0xa679438eU, P => (b ^ (d & (a ^ b))));
+                    b = Step(b, c, d, a, x[15], 22U, 0x49b40821U, P => (a ^ (c & (d ^ a))));
 
-                    a = Step(a, b, c, d, x[1], 5U, 0xf61e2562U, P => (b ^ (c & (d ^ b))));
-                    d = Step(d, a, b, c, x[6], 9U, 0xc040b340U, P => (a ^ (b & (c ^ a))));
-                    c = Step(c, d, a, b, x[11], 14U, 0x265e5a51U, P => (d ^ (a & (b ^ d))));
-                    b = Step(b, c, d, a, x[0], 20U, 0xe9b6c7aaU, P => (c ^ (d & (a ^ c))));
-                    a = Step(a, b, c, d, x[5], 5U, 0xd62f105dU, P => (b ^ (c & (d ^ b))));
-                    d = Step(d, a, b, c, x[10], 9U, 0x02441453U, P => (a ^ (b & (c ^ a))));
-                    c = Step(c, d, a, b, x[15], 14U, 0xd8a1e681U, P => (d ^ (a & (b ^ d))));
-                    b = Step(b, c, d, a, x[4], 20U, 0xe7d3fbc8U, P => (c ^ (d & (a ^ c))));
-                    a = Step(a, b, c, d, x[9], 5U, 0x21e1cde6U, P => (b ^ (c & (d ^ b))));
-                    d = Step(d, a, b, c, x[14], 9U, 0xc33707d6U, P => (a ^ (b & (c ^ a))));
-                    c = Step(c, d, a, b, x[3], 14U, 0xf4d50d87U, P => (d ^ (a & (b ^ d))));
-                    b = Step(b, c, d, a, x[8], 20U, 0x455a14edU, P => (c ^ (d & (a ^ c))));
-                    a = Step(a, b, c, d, x[13], 5U, 0xa9e3e905U, P => (b ^ (c & (d ^ b))));
-                    d = Step(d, a, b, c, x[2], 9U, 0xfcefa3f8U, P => (a ^ (b & (c ^ a))));
-                    c = Step(c, d, a, b, x[7], 14U, 0x676f02d9U, P => (d ^ (a & (b ^ d))));
-                    b = Step(b, c, d, a, x[12], 20U, 0x8d2a4c8aU, P => (c ^ (d & (a ^ c))));
+                    a = Step(a, b, c, d, x[1], 5U, 0xf61e2562U, P => (c ^ (d & (b ^ c))));
+                    d = Step(d, a, b, c, x[6], 9U, 0xc040b340U, P => (b ^ (c & (a ^ b))));
+                    c = Step(c, d, a, b, x[11], 14U, 0x265e5a51U, P => (a ^ (b & (d ^ a))));
+                    b = Step(b, c, d, a, x[0], 20U, 0xe9b6c7aaU, P => (d ^ (a & (c ^ d))));
+                    a = Step(a, b, c, d, x[5], 5U, 0xd62f105dU, P => (c ^ (d & (b ^ c))));
+                    d = Step(d, a, b, c, x[10], 9U, 0x02441453U, P => (b ^ (c & (a ^ b))));
+                    c = Step(c, d, a, b, x[15], 14U, 0xd8a1e681U, P => (a ^ (b & (d ^ a))));
+                    b = Step(b, c, d, a, x[4], 20U, 0xe7d3fbc8U, P => (d ^ (a & (c ^ d))));
+                    a = Step(a, b, c, d, x[9], 5U, 0x21e1cde6U, P => (c ^ (d & (b ^ c))));
+                    d = Step(d, a, b, c, x[14], 9U, 0xc33707d6U, P => (b ^ (c & (a ^ b))));
+                    c = Step(c, d, a, b, x[3], 14U, 0xf4d50d87U, P => (a ^ (b & (d ^ a))));
+                    b = Step(b, c, d, a, x[8], 20U, 0x455a14edU, P => (d ^ (a & (c ^ d))));
+                    a = Step(a, b, c, d, x[13], 5U, 0xa9e3e905U, P => (c ^ (d & (b ^ c))));
+                    d = Step(d, a, b, c, x[2], 9U, 0xfcefa3f8U, P => (b ^ (c & (a ^ b))));
+                    c = Step(c, d, a, b, x[7], 14U, 0x676f02d9U, P => (a ^ (b & (d ^ a))));
+                    b = Step(b, c, d, a, x[12], 20U, 0x8d2a4c8aU, P => (d ^ (a & (c ^ d))));
 
                     a = Step(a, b, c, d, x[5], 4U, 0xfffa3942U, P => (b ^ c ^ d));
                     d = Step(d, a, b, c, x[8], 11U, 0x8771f681U, P => (a ^ b ^ c));
@@ -194,20 +194,11 @@ namespace T_prog
                 }
 
                 /// <summary>
-                /// MD5 的一步: b + ((a + F(b, c, d) + x + t) <<< s). 四轮的移位量各不相同, 轮函数 F 由 s 定出;
-                /// 调用处的 lambda 没有跟随 a/b/c/d 的轮换 (第一、二轮多处不符), 因此不读取.
+                /// MD5 的一步: b + ((a + F(b, c, d) + x + t) <<< s). 轮函数 F 是调用处的 lambda, 它按本步的 a/b/c/d 轮换读取工作变量.
                 /// </summary>
-                private static uint Step(uint a, uint b, uint c, uint d, uint x, uint s, uint t, Func<uint, uint> unused)
+                private static uint Step(uint a, uint b, uint c, uint d, uint x, uint s, uint t, Func<uint, uint> round)
                 {
-                    uint f;
-                    switch (s)
-                    {
-                        case 7U: case 12U: case 17U: case 22U: f = d ^ (b & (c ^ d)); break;
-                        case 5U: case 9U: case 14U: case 20U: f = c ^ (d & (b ^ c)); break;
-                        case 4U: case 11U: case 16U: case 23U: f = b ^ c ^ d; break;
-                        default: f = c ^ (b | ~d); break;
-                    }
-                    uint v = a + f + x + t;
+                    uint v = a + round(b) + x + t;
                     return b + ((v << (int)s) | (v >> (32 - (int)s)));
                 }
             }
