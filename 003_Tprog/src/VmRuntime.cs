@@ -60,7 +60,7 @@ public partial class aai
 			case TypeCode.Int64:
 				return unsignedSource ? (long)(uint)frn : (long)frn;
 			case TypeCode.UInt64:
-				return unsignedSource ? (uint)frn : checked((uint)frn);
+				return unsignedSource ? (ulong)(uint)frn : checked((ulong)frn);
 			case TypeCode.Double:
 				// An unsigned read of -1 yields 4294967295.0.
 				return unsignedSource ? (double)(uint)frn : (double)frn;
@@ -223,9 +223,7 @@ public partial class aai
 			case TypeCode.Int16:
 				return unsignedSource ? checked((short)unchecked((ulong)fro)) : checked((short)fro);
 			case TypeCode.UInt16:
-				// An unsigned read drops the upper 32 bits without a check before the checked
-				// narrowing to ushort.
-				return unsignedSource ? checked((ushort)unchecked((uint)fro)) : checked((ushort)fro);
+				return unsignedSource ? checked((ushort)unchecked((ulong)fro)) : checked((ushort)fro);
 			case TypeCode.Int32:
 				return unsignedSource ? checked((int)(ulong)fro) : checked((int)fro);
 			case TypeCode.UInt32:

@@ -134,7 +134,7 @@ public partial class aai {
       float x = (asUnsigned ? left.__n2c0c5925456f0ef674c5dcbd() : left).AB4B77F8();
       float y = (asUnsigned ? right.__n2c0c5925456f0ef674c5dcbd() : right).AB4B77F8();
       float product = x * y;
-      return new aai.aav(product);
+      return new aai.aau(product);
     }
     case TypeCode.Double: {
       double x = (asUnsigned ? left.__n2c0c5925456f0ef674c5dcbd() : left).__n33f332db5fada3fded90ed63();
