@@ -231,6 +231,19 @@ public class UpdateTests
     }
 
     [Fact]
+    public void HasUpdateComparesResourceManifestWhenVersionJsonIsMissing()
+    {
+        using (var srv = new Server(
+            "api/updates/version_res.json", Manifest("200", "7"),
+            "api/updates/version_app.json", Manifest("200", "7")))
+        {
+            string[] result = srv.Run(() => AppDomain.CurrentDomain.SetData("result",
+                new[] { Task.Run(() => new UpdateManager().HasUpdate()).Result.ToString() }));
+            Assert.Equal("True", result[0]);
+        }
+    }
+
+    [Fact]
     public void Md5FallbackDigestEqualsMd5()
     {
         MethodInfo compute = typeof(UpdateManager).GetNestedType("Md5Fallback", BindingFlags.NonPublic).GetMethod("ComputeHash");

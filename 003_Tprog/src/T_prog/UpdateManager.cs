@@ -287,7 +287,7 @@ namespace T_prog
             string jsonStr1 = await CheckForUpdatesRecur(jsonUrlV1);
             if (jsonStr1.Length == 0)
             {
-                await CheckForUpdatesRecur(jsonUrlV2);
+                jsonStr1 = await CheckForUpdatesRecur(jsonUrlV2);
             }
             if (await CheckForUpdatesRecur(jsonUrlV3) == jsonStr1)  //返回整个资源清单 只会影响升级动作流程后续的步骤, 因此返回能够代表整个资源的任何一个文件即可
             {
@@ -685,21 +685,21 @@ namespace T_prog
                 //利用 服务器域名 主体规则 服务器名后添加上应用程序名+应用程序文件格式 得到服务器端应用程序完整路径名
                 string serverFilePath = $"{baseUrl.TrimEnd('/')}/downloadProgram?path=/home/application/VELLEVIKProg.exe";
 
-                DownloadForceUpdate(serverFilePath);
+                await DownloadForceUpdate(serverFilePath);
             }
         }
 
-        private void DownloadForceUpdate(string serverFilePath)
+        private async Task DownloadForceUpdate(string serverFilePath)
         {
             //从升级平台下载应用程序文件  要确认是否存在 缺少 android 平台下载保证功能
             using (var client = CreateHttpClient(TimeSpan.FromMinutes(2)))
             {
                 try
                 {
-                    var response = client.GetAsync(serverFilePath).Result;
+                    var response = await client.GetAsync(serverFilePath);
                     if (response.IsSuccessStatusCode)
                     {
-                        var fileBytes = response.Content.ReadAsByteArrayAsync().Result;
+                        var fileBytes = await response.Content.ReadAsByteArrayAsync();
                         string md5Hash = CalculateMD5(fileBytes);
 
                         var localFile = baseDir + $@"VELLEVIK_Programme{ConstStr.appName}.exe";
