@@ -73,7 +73,7 @@ sealed class CanSession : VehicleSession {
 	internal override uint Id { get { return id; } }
 	/// <summary>
 	/// Checks arguments, opens the device object, reads capabilities and timing, then starts the
-	/// worker; if opening fails, command 3 is sent before the exception is rethrown.
+	/// worker; if opening or either query fails, command 3 is sent before the exception is rethrown.
 	/// </summary>
 	internal CanSession(CylenorDeviceBridge bridge, uint id, uint protocol, uint flags, uint baud, Action<string> trace) {
 		if (protocol != 5 && protocol != 6) throw new JError(3, "CAN or ISO15765 required");
@@ -91,22 +91,22 @@ sealed class CanSession : VehicleSession {
 			var identity = bridge.Command(13, request);
 			if (identity.Length != 1) throw new JError(7, "Invalid CAN device object");
 			deviceId = identity[0];
+			var capabilities = Native(1);
+			// Device-side segmented transfer is used only when the 12-byte capability reply holds 4 or
+			// more at offset 4.
+			deviceTransport = capabilities.Length == 12 && U32(capabilities, 4) >= 4;
+			var timing = Native(10);
+			if (timing.Length == 56) {
+				uint value = U32(timing, 20);
+				// Converts the device's timing word into percentages rounded to nearest; e.g.
+				// segment1=13, segment2=2 gives tq=16, key 23 = (1400+8)/16 = 88 and, with jump=1, key
+				// 24 = 108/16 = 6.
+				uint segment1 = ((value >> 16) & 0xF) + 1, segment2 = ((value >> 20) & 0x7) + 1, jump = ((value >> 24) & 0x3) + 1;
+				uint tq = 1 + segment1 + segment2;
+				config[23] = ((1 + segment1) * 100 + tq / 2) / tq;
+				config[24] = (jump * 100 + tq / 2) / tq;
+			}
 		} catch { try { bridge.Command(3, new byte[0]); } catch {} throw; }
-		var capabilities = Native(1);
-		// Device-side segmented transfer is used only when the 12-byte capability reply holds 4 or
-		// more at offset 4.
-		deviceTransport = capabilities.Length == 12 && U32(capabilities, 4) >= 4;
-		var timing = Native(10);
-		if (timing.Length == 56) {
-			uint value = U32(timing, 20);
-			// Converts the device's timing word into percentages rounded to nearest; e.g.
-			// segment1=13, segment2=2 gives tq=16, key 23 = (1400+8)/16 = 88 and, with jump=1, key
-			// 24 = 108/16 = 6.
-			uint segment1 = ((value >> 16) & 0xF) + 1, segment2 = ((value >> 20) & 0x7) + 1, jump = ((value >> 24) & 0x3) + 1;
-			uint tq = 1 + segment1 + segment2;
-			config[23] = ((1 + segment1) * 100 + tq / 2) / tq;
-			config[24] = (jump * 100 + tq / 2) / tq;
-		}
 		Trace("open protocol=" + protocol + " baud=" + baud + " flags=" + flags.ToString("X"));
 		TraceDiagnostics();
 		worker = Task.Run((Action)Pump);
