@@ -1,29 +1,29 @@
 /*
- * Implements interpreter operators over aaq runtime values: bitwise OR, AND and NOT, negation,
- * signed and unsigned shifts and a three-way comparison, plus fkl, which wraps a plain object or
- * an existing aaq into the wrapper for a requested Type. Each operator picks 32-bit or 64-bit work
+ * Implements interpreter operators over VmValue runtime values: bitwise OR, AND and NOT, negation,
+ * signed and unsigned shifts and a three-way comparison, plus Wrap, which wraps a plain object or
+ * an existing VmValue into the wrapper for a requested Type. Each operator picks 32-bit or 64-bit work
  * from the TypeCode its operands report, reads them through the matching typed accessor and
  * returns a new wrapper. Operand kinds a method does not handle end in InvalidOperationException.
  */
 using System;
 using System.Reflection;
 
-public partial class aai
+public partial class VmRuntime
 {
     /// <summary>
     /// The type code a binary operation runs at. A pointer operand gives its own UInt32 or UInt64
-    /// code; otherwise the wider kind wins in the order Double, Single, Int64, Int32, as in fkg.
+    /// code; otherwise the wider kind wins in the order Double, Single, Int64, Int32, as in Compare.
     /// Any other pair gives the left code, which the operators reject.
     /// </summary>
-    private static TypeCode fjx(aaq left, aaq right)
+    private static TypeCode OperationTypeCode(VmValue left, VmValue right)
     {
-        TypeCode leftType = left.__nd6e7e97bc9ea580e61f5a48c();
-        TypeCode rightType = right.__nd6e7e97bc9ea580e61f5a48c();
-        if (left is abg)
+        TypeCode leftType = left.GetTypeCode();
+        TypeCode rightType = right.GetTypeCode();
+        if (left is PointerValue)
         {
             return leftType;
         }
-        if (right is abg)
+        if (right is PointerValue)
         {
             return rightType;
         }
@@ -38,41 +38,41 @@ public partial class aai
     }
 
     /// <summary>
-    /// Bitwise OR; the type code that fjx chooses for the pair decides whether both operands are
+    /// Bitwise OR; the type code that OperationTypeCode chooses for the pair decides whether both operands are
     /// read as int or as long.
     /// </summary>
-    private aaq fke(aaq left, aaq right)
+    private VmValue Or(VmValue left, VmValue right)
     {
-        switch (fjx(left, right))
+        switch (OperationTypeCode(left, right))
         {
             case TypeCode.Int32:
-                return new aas(left.F3B4B821() | right.F3B4B821());
+                return new Int32Value(left.ToInt32() | right.ToInt32());
             case TypeCode.Int64:
-                return new aat(left.C4628010() | right.C4628010());
+                return new Int64Value(left.ToInt64() | right.ToInt64());
             case TypeCode.Single:
-                return new aau(IntPtr.Size == 4 ? float.NaN : 0.0f);
+                return new SingleValue(IntPtr.Size == 4 ? float.NaN : 0.0f);
             case TypeCode.Double:
-                return new aav(IntPtr.Size == 4 ? double.NaN : 0.0d);
+                return new DoubleValue(IntPtr.Size == 4 ? double.NaN : 0.0d);
             default:
                 throw new InvalidOperationException();
         }
     }
 
     /// <summary>
-    /// Bitwise AND; it selects the operation width exactly as fke does.
+    /// Bitwise AND; it selects the operation width exactly as Or does.
     /// </summary>
-    private aaq fkf(aaq left, aaq right)
+    private VmValue And(VmValue left, VmValue right)
     {
-        switch (fjx(left, right))
+        switch (OperationTypeCode(left, right))
         {
             case TypeCode.Int32:
-                return new aas(left.F3B4B821() & right.F3B4B821());
+                return new Int32Value(left.ToInt32() & right.ToInt32());
             case TypeCode.Int64:
-                return new aat(left.C4628010() & right.C4628010());
+                return new Int64Value(left.ToInt64() & right.ToInt64());
             case TypeCode.Single:
-                return new aau(IntPtr.Size == 4 ? float.NaN : 0.0f);
+                return new SingleValue(IntPtr.Size == 4 ? float.NaN : 0.0f);
             case TypeCode.Double:
-                return new aav(IntPtr.Size == 4 ? double.NaN : 0.0d);
+                return new DoubleValue(IntPtr.Size == 4 ? double.NaN : 0.0d);
             default:
                 throw new InvalidOperationException();
         }
@@ -84,16 +84,16 @@ public partial class aai
     /// isUnsigned the bits are read as unsigned, so -1 against 1 gives 1, because -1 reads as
     /// 4294967295. Any other pair of type codes keeps fallback.
     /// </summary>
-    private int fkg(aaq left, aaq right, bool isUnsigned, int fallback)
+    private int Compare(VmValue left, VmValue right, bool isUnsigned, int fallback)
     {
-        TypeCode leftType = left.__nd6e7e97bc9ea580e61f5a48c();
-        TypeCode rightType = right.__nd6e7e97bc9ea580e61f5a48c();
+        TypeCode leftType = left.GetTypeCode();
+        TypeCode rightType = right.GetTypeCode();
         int result = fallback;
 
         if (leftType == TypeCode.Object || rightType == TypeCode.Object)
         {
-            object leftValue = left.__n765d17d765e9bcab76fd708f();
-            object rightValue = right.__n765d17d765e9bcab76fd708f();
+            object leftValue = left.GetValue();
+            object rightValue = right.GetValue();
             // On object operands == compares references, so two separate boxes holding equal
             // values fall through and leave fallback in place.
             if (leftValue == rightValue)
@@ -113,32 +113,32 @@ public partial class aai
         {
             // Double.CompareTo orders NaN below every number and equal to NaN, so NaN operands
             // still give a defined answer.
-            result = left.__n33f332db5fada3fded90ed63().CompareTo(right.__n33f332db5fada3fded90ed63());
+            result = left.ToDouble().CompareTo(right.ToDouble());
         }
         else if (leftType == TypeCode.Single || rightType == TypeCode.Single)
         {
-            result = left.AB4B77F8().CompareTo(right.AB4B77F8());
+            result = left.ToSingle().CompareTo(right.ToSingle());
         }
         else if (leftType == TypeCode.Int64 || rightType == TypeCode.Int64)
         {
             if (isUnsigned)
             {
-                result = left.__n3ebe931c9d54c81957f0303e().CompareTo(right.__n3ebe931c9d54c81957f0303e());
+                result = left.ToUInt64().CompareTo(right.ToUInt64());
             }
             else
             {
-                result = left.C4628010().CompareTo(right.C4628010());
+                result = left.ToInt64().CompareTo(right.ToInt64());
             }
         }
         else if (leftType == TypeCode.Int32 || rightType == TypeCode.Int32)
         {
             if (isUnsigned)
             {
-                result = left.__ndb5fc509ddcfd427abcb2279().CompareTo(right.__ndb5fc509ddcfd427abcb2279());
+                result = left.ToUInt32().CompareTo(right.ToUInt32());
             }
             else
             {
-                result = left.F3B4B821().CompareTo(right.F3B4B821());
+                result = left.ToInt32().CompareTo(right.ToInt32());
             }
         }
 
@@ -155,14 +155,14 @@ public partial class aai
     /// Bitwise NOT is defined only for Int32 and Int64 values, so floating-point and object values
     /// throw.
     /// </summary>
-    private aaq fkh(aaq value)
+    private VmValue Not(VmValue value)
     {
-        switch (value.__nd6e7e97bc9ea580e61f5a48c())
+        switch (value.GetTypeCode())
         {
             case TypeCode.Int32:
-                return new aas(~value.F3B4B821());
+                return new Int32Value(~value.ToInt32());
             case TypeCode.Int64:
-                return new aat(~value.C4628010());
+                return new Int64Value(~value.ToInt64());
             default:
                 throw new InvalidOperationException();
         }
@@ -172,18 +172,18 @@ public partial class aai
     /// Negation covers the four numeric kinds. In the default unchecked context, negating
     /// int.MinValue or long.MinValue gives the same value back.
     /// </summary>
-    private aaq fki(aaq value)
+    private VmValue Negate(VmValue value)
     {
-        switch (value.__nd6e7e97bc9ea580e61f5a48c())
+        switch (value.GetTypeCode())
         {
             case TypeCode.Int32:
-                return new aas(-value.F3B4B821());
+                return new Int32Value(-value.ToInt32());
             case TypeCode.Int64:
-                return new aat(-value.C4628010());
+                return new Int64Value(-value.ToInt64());
             case TypeCode.Single:
-                return new aau(-value.AB4B77F8());
+                return new SingleValue(-value.ToSingle());
             case TypeCode.Double:
-                return new aav(-value.__n33f332db5fada3fded90ed63());
+                return new DoubleValue(-value.ToDouble());
             default:
                 throw new InvalidOperationException();
         }
@@ -194,30 +194,30 @@ public partial class aai
     /// 0–31 or 0–63. A count of 33 on an Int32 therefore shifts by 1. With isUnsigned, zeros fill
     /// in from the left: -8 &gt;&gt; 1 gives 2147483644 instead of -4.
     /// </summary>
-    private aaq fkj(aaq value, aaq shift, bool isUnsigned)
+    private VmValue ShiftRight(VmValue value, VmValue shift, bool isUnsigned)
     {
-        switch (value.__nd6e7e97bc9ea580e61f5a48c())
+        switch (value.GetTypeCode())
         {
             case TypeCode.Int32:
                 if (isUnsigned)
                 {
-                    uint unsignedValue = value.__ndb5fc509ddcfd427abcb2279();
-                    int unsignedCount = shift.F3B4B821() & 31;
-                    return new aas((int)(unsignedValue >> unsignedCount));
+                    uint unsignedValue = value.ToUInt32();
+                    int unsignedCount = shift.ToInt32() & 31;
+                    return new Int32Value((int)(unsignedValue >> unsignedCount));
                 }
-                int intValue = value.F3B4B821();
-                int intCount = shift.F3B4B821() & 31;
-                return new aas(intValue >> intCount);
+                int intValue = value.ToInt32();
+                int intCount = shift.ToInt32() & 31;
+                return new Int32Value(intValue >> intCount);
             case TypeCode.Int64:
                 if (isUnsigned)
                 {
-                    ulong unsignedLong = value.__n3ebe931c9d54c81957f0303e();
-                    int unsignedLongCount = shift.F3B4B821() & 63;
-                    return new aat((long)(unsignedLong >> unsignedLongCount));
+                    ulong unsignedLong = value.ToUInt64();
+                    int unsignedLongCount = shift.ToInt32() & 63;
+                    return new Int64Value((long)(unsignedLong >> unsignedLongCount));
                 }
-                long longValue = value.C4628010();
-                int longCount = shift.F3B4B821() & 63;
-                return new aat(longValue >> longCount);
+                long longValue = value.ToInt64();
+                int longCount = shift.ToInt32() & 63;
+                return new Int64Value(longValue >> longCount);
             default:
                 throw new InvalidOperationException();
         }
@@ -225,33 +225,33 @@ public partial class aai
 
     /// <summary>
     /// Left shift needs no unsigned variant because it produces the same bits either way; counts
-    /// are masked as in fkj.
+    /// are masked as in ShiftRight.
     /// </summary>
-    private aaq fkk(aaq value, aaq shift)
+    private VmValue ShiftLeft(VmValue value, VmValue shift)
     {
-        switch (value.__nd6e7e97bc9ea580e61f5a48c())
+        switch (value.GetTypeCode())
         {
             case TypeCode.Int32:
-                int intValue = value.F3B4B821();
-                int intCount = shift.F3B4B821() & 31;
-                return new aas(intValue << intCount);
+                int intValue = value.ToInt32();
+                int intCount = shift.ToInt32() & 31;
+                return new Int32Value(intValue << intCount);
             case TypeCode.Int64:
-                long longValue = value.C4628010();
-                int longCount = shift.F3B4B821() & 63;
-                return new aat(longValue << longCount);
+                long longValue = value.ToInt64();
+                int longCount = shift.ToInt32() & 63;
+                return new Int64Value(longValue << longCount);
             default:
                 throw new InvalidOperationException();
         }
     }
 
     /// <summary>
-    /// Wraps value for the target type. If value is already an aaq, the accessor for that kind is
+    /// Wraps value for the target type. If value is already an VmValue, the accessor for that kind is
     /// used. Otherwise Convert does the conversion, so strings are parsed, a null becomes zero or
     /// false, and types it cannot convert throw.
     /// </summary>
-    private unsafe aaq fkl(object value, Type type)
+    private unsafe VmValue Wrap(object value, Type type)
     {
-        aaq wrapped = value as aaq;
+        VmValue wrapped = value as VmValue;
 
         // Enums are handled before the TypeCode switch because Type.GetTypeCode reports an enum as
         // its underlying integer code, and the switch would otherwise wrap it as a plain number.
@@ -259,7 +259,7 @@ public partial class aai
         {
             if (wrapped != null)
             {
-                value = wrapped.__n765d17d765e9bcab76fd708f();
+                value = wrapped.GetValue();
             }
             // A raw number such as 2 becomes the enum member with that value. A null becomes the
             // enum's default, whose underlying value is zero.
@@ -268,39 +268,39 @@ public partial class aai
                 value = Enum.ToObject(type, value);
             }
             Enum enumValue = value != null ? (Enum)value : (Enum)Activator.CreateInstance(type);
-            return new abs(enumValue);
+            return new EnumValue(enumValue);
         }
 
         switch (Type.GetTypeCode(type))
         {
             case TypeCode.Boolean:
-                return new aaz(wrapped == null ? Convert.ToBoolean(value) : wrapped.__nbe2b39663b21cdcdaca64e0d());
+                return new BooleanValue(wrapped == null ? Convert.ToBoolean(value) : wrapped.IsTrue());
             case TypeCode.Char:
-                return new aba(wrapped == null ? Convert.ToChar(value) : wrapped.EDD0DFAF());
+                return new CharValue(wrapped == null ? Convert.ToChar(value) : wrapped.ToChar());
             case TypeCode.SByte:
-                return new abc(wrapped == null ? Convert.ToSByte(value) : wrapped.__nae6db5ca56a8712877e8e9db());
+                return new SByteValue(wrapped == null ? Convert.ToSByte(value) : wrapped.ToSByte());
             case TypeCode.Byte:
-                return new abb(wrapped == null ? Convert.ToByte(value) : wrapped.__n51522fc3e1d5b2d477472e35());
+                return new ByteValue(wrapped == null ? Convert.ToByte(value) : wrapped.ToByte());
             case TypeCode.Int16:
-                return new aax(wrapped == null ? Convert.ToInt16(value) : wrapped.F70FAC08());
+                return new Int16Value(wrapped == null ? Convert.ToInt16(value) : wrapped.ToInt16());
             case TypeCode.UInt16:
-                return new aay(wrapped == null ? Convert.ToUInt16(value) : wrapped.CC107EB2());
+                return new UInt16Value(wrapped == null ? Convert.ToUInt16(value) : wrapped.ToUInt16());
             case TypeCode.Int32:
-                return new aas(wrapped == null ? Convert.ToInt32(value) : wrapped.F3B4B821());
+                return new Int32Value(wrapped == null ? Convert.ToInt32(value) : wrapped.ToInt32());
             case TypeCode.UInt32:
-                return new abd(wrapped == null ? Convert.ToUInt32(value) : wrapped.__ndb5fc509ddcfd427abcb2279());
+                return new UInt32Value(wrapped == null ? Convert.ToUInt32(value) : wrapped.ToUInt32());
             case TypeCode.Int64:
-                return new aat(wrapped == null ? Convert.ToInt64(value) : wrapped.C4628010());
+                return new Int64Value(wrapped == null ? Convert.ToInt64(value) : wrapped.ToInt64());
             case TypeCode.UInt64:
-                return new abe(wrapped == null ? Convert.ToUInt64(value) : wrapped.__n3ebe931c9d54c81957f0303e());
+                return new UInt64Value(wrapped == null ? Convert.ToUInt64(value) : wrapped.ToUInt64());
             case TypeCode.Single:
-                return new aau(wrapped == null ? Convert.ToSingle(value) : wrapped.AB4B77F8());
+                return new SingleValue(wrapped == null ? Convert.ToSingle(value) : wrapped.ToSingle());
             case TypeCode.Double:
-                return new aav(wrapped == null ? Convert.ToDouble(value) : wrapped.__n33f332db5fada3fded90ed63());
+                return new DoubleValue(wrapped == null ? Convert.ToDouble(value) : wrapped.ToDouble());
             case TypeCode.String:
                 // A plain object is cast, so anything other than a string or null throws
                 // InvalidCastException; a wrapped value uses its ToString.
-                return new aaw(wrapped == null ? (string)value : wrapped.ToString());
+                return new StringValue(wrapped == null ? (string)value : wrapped.ToString());
         }
 
         // IntPtr and UIntPtr report TypeCode.Object, so they are matched here after the switch. A
@@ -309,18 +309,18 @@ public partial class aai
         {
             if (wrapped != null)
             {
-                return new abq(wrapped.A956616B());
+                return new NativeIntValue(wrapped.ToIntPtr());
             }
-            return new abq(value == null ? IntPtr.Zero : (nint)value);
+            return new NativeIntValue(value == null ? IntPtr.Zero : (nint)value);
         }
 
         if (type == typeof(nuint))
         {
             if (wrapped != null)
             {
-                return new abr(wrapped.__n17a5386d589d9be9160938b4());
+                return new NativeUIntValue(wrapped.ToUIntPtr());
             }
-            return new abr(value == null ? UIntPtr.Zero : (nuint)value);
+            return new NativeUIntValue(value == null ? UIntPtr.Zero : (nuint)value);
         }
 
         // Other structs keep the boxed object. A null is replaced with a default instance, so the
@@ -329,16 +329,16 @@ public partial class aai
         {
             if (wrapped != null)
             {
-                return new abh(wrapped.__n765d17d765e9bcab76fd708f());
+                return new StructValue(wrapped.GetValue());
             }
-            return new abh(value ?? Activator.CreateInstance(type));
+            return new StructValue(value ?? Activator.CreateInstance(type));
         }
 
         // Arrays are cast without copying, and a null value stays null.
         if (type.IsArray)
         {
-            Array array = wrapped == null ? (Array)value : (Array)wrapped.__n765d17d765e9bcab76fd708f();
-            return new abj(array);
+            Array array = wrapped == null ? (Array)value : (Array)wrapped.GetValue();
+            return new ArrayValue(array);
         }
 
         // Pointers travel as System.Reflection.Pointer boxes. The address is unboxed and reboxed
@@ -348,15 +348,15 @@ public partial class aai
         {
             if (wrapped != null)
             {
-                object boxed = Pointer.Box(Pointer.Unbox(wrapped.__n765d17d765e9bcab76fd708f()), type);
-                return new abg(boxed, type);
+                object boxed = Pointer.Box(Pointer.Unbox(wrapped.GetValue()), type);
+                return new PointerValue(boxed, type);
             }
             void* pointer = value == null ? null : Pointer.Unbox(value);
-            return new abg(Pointer.Box(pointer, type), type);
+            return new PointerValue(Pointer.Box(pointer, type), type);
         }
 
         // Classes, interfaces and any remaining type store the object as given, or the object
-        // unwrapped from an aaq.
-        return new abf(wrapped == null ? value : wrapped.__n765d17d765e9bcab76fd708f());
+        // unwrapped from an VmValue.
+        return new ObjectValue(wrapped == null ? value : wrapped.GetValue());
     }
 }

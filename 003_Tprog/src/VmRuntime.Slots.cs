@@ -1,9 +1,9 @@
 /*
  * Typed storage slots for the interpreter. Each class wraps one storage location or value behind
- * the shared aaq surface of __n765d17d765e9bcab76fd708f, __n3bc2e2052a98dc05973af84e, __n3621f36c4b023322c5d2f2f2, __nc57e3f627a2aaf38bbaa55b5 and the numeric
+ * the shared VmValue surface of GetValue, SetValue, Clone, GetValueType and the numeric
  * conversions. The reference slots (linked, field, array element and pointer) read and write
  * through to their location on every call and cache nothing. The native int, native unsigned int
- * and enum scalars keep the raw value next to an aas or aat numeric companion that __n3bc2e2052a98dc05973af84e
+ * and enum scalars keep the raw value next to an Int32Value or Int64Value numeric companion that SetValue
  * rebuilds; every numeric conversion is forwarded to that companion, so the two must change
  * together. PointerReference reads and writes unmanaged memory directly, sizing each access by the
  * type written or the conversion asked for.
@@ -12,32 +12,32 @@ using System;
 using System.Reflection;
 using System.Runtime.InteropServices;
 
-public partial class aai
+public partial class VmRuntime
 {
-    private sealed partial class abm : abk
+    private sealed partial class LinkedReference : VmReference
     {
         /// <summary>
-        /// Writes into fsj first, then reads fsj back and stores that result into fsk. fsk
-        /// therefore receives whatever fsj actually holds after its own store, not the raw
+        /// Writes into primary first, then reads primary back and stores that result into linked. linked
+        /// therefore receives whatever primary actually holds after its own store, not the raw
         /// argument. Swapping the two steps would copy the old value.
         /// </summary>
-        public override void __n3bc2e2052a98dc05973af84e(object value)
+        public override void SetValue(object value)
         {
-            this.fsj.__n3bc2e2052a98dc05973af84e(value);
-            this.fsk.__n3bc2e2052a98dc05973af84e(this.fsj.__n765d17d765e9bcab76fd708f());
+            this.primary.SetValue(value);
+            this.linked.SetValue(this.primary.GetValue());
         }
 
         /// <summary>
-        /// Checks only that fsj is set. The value it holds is never looked at, so a link to a zero
+        /// Checks only that primary is set. The value it holds is never looked at, so a link to a zero
         /// or false value still counts as true.
         /// </summary>
-        public override bool __nbe2b39663b21cdcdaca64e0d()
+        public override bool IsTrue()
         {
-            return this.fsj != null;
+            return this.primary != null;
         }
     }
 
-    private sealed partial class FieldReference : abk
+    private sealed partial class FieldReference : VmReference
     {
         /// <summary>
         /// Reflection handle of the wrapped field. Every read and write goes through it against
@@ -56,7 +56,7 @@ public partial class aai
             this.target = target;
         }
 
-        public override Type __nc57e3f627a2aaf38bbaa55b5()
+        public override Type GetValueType()
         {
             return this.field.FieldType;
         }
@@ -65,23 +65,23 @@ public partial class aai
         /// The clone shares the same field and target, so it aliases the same storage rather than
         /// snapshotting the current value.
         /// </summary>
-        public override aaq __n3621f36c4b023322c5d2f2f2()
+        public override VmValue Clone()
         {
             return new FieldReference(this.field, this.target);
         }
 
-        public override object __n765d17d765e9bcab76fd708f()
+        public override object GetValue()
         {
             return this.field.GetValue(this.target);
         }
 
-        public override void __n3bc2e2052a98dc05973af84e(object value)
+        public override void SetValue(object value)
         {
             this.field.SetValue(this.target, value);
         }
     }
 
-    private sealed class ArrayElementReference : abk
+    private sealed class ArrayElementReference : VmReference
     {
         /// <summary>
         /// The wrapped array is shared, not copied, so writes through this slot are visible to
@@ -89,7 +89,7 @@ public partial class aai
         /// </summary>
         private Array array;
         /// <summary>
-        /// Not range-checked here. An out-of-range index only fails when __n765d17d765e9bcab76fd708f or __n3bc2e2052a98dc05973af84e
+        /// Not range-checked here. An out-of-range index only fails when GetValue or SetValue
         /// touches the array. Access uses the single-index overloads, so it assumes a
         /// one-dimensional array.
         /// </summary>
@@ -105,7 +105,7 @@ public partial class aai
         /// Comes from the array's runtime type, so an object[] that holds strings reports object,
         /// not string.
         /// </summary>
-        public override Type __nc57e3f627a2aaf38bbaa55b5()
+        public override Type GetValueType()
         {
             return this.array.GetType().GetElementType();
         }
@@ -113,26 +113,26 @@ public partial class aai
         /// <summary>
         /// Aliases the same element of the same array, so it is not a snapshot.
         /// </summary>
-        public override aaq __n3621f36c4b023322c5d2f2f2()
+        public override VmValue Clone()
         {
             return new ArrayElementReference(this.array, this.index);
         }
 
-        public override object __n765d17d765e9bcab76fd708f()
+        public override object GetValue()
         {
             return this.array.GetValue(this.index);
         }
 
-        public override void __n3bc2e2052a98dc05973af84e(object value)
+        public override void SetValue(object value)
         {
             this.array.SetValue(value, this.index);
         }
     }
 
-    private sealed class MethodValue : aar
+    private sealed class MethodValue : VmScalar
     {
         /// <summary>
-        /// May be null after __n3bc2e2052a98dc05973af84e(null). __nbe2b39663b21cdcdaca64e0d reports that case as false, while A956616B
+        /// May be null after SetValue(null). IsTrue reports that case as false, while ToIntPtr
         /// would then throw a NullReferenceException.
         /// </summary>
         private MethodBase method;
@@ -142,17 +142,17 @@ public partial class aai
             this.method = method;
         }
 
-        public override Type __nc57e3f627a2aaf38bbaa55b5()
+        public override Type GetValueType()
         {
             return typeof(MethodBase);
         }
 
-        public override aaq __n3621f36c4b023322c5d2f2f2()
+        public override VmValue Clone()
         {
             return new MethodValue(this.method);
         }
 
-        public override object __n765d17d765e9bcab76fd708f()
+        public override object GetValue()
         {
             return this.method;
         }
@@ -161,12 +161,12 @@ public partial class aai
         /// A non-MethodBase argument fails the cast with InvalidCastException, while null is
         /// accepted.
         /// </summary>
-        public override void __n3bc2e2052a98dc05973af84e(object value)
+        public override void SetValue(object value)
         {
             this.method = (MethodBase)value;
         }
 
-        public override bool __nbe2b39663b21cdcdaca64e0d()
+        public override bool IsTrue()
         {
             return this.method != null;
         }
@@ -175,45 +175,45 @@ public partial class aai
         /// Returns the native entry point of the method through its runtime handle, so the slot can
         /// be used where a function address is expected.
         /// </summary>
-        public override IntPtr A956616B()
+        public override IntPtr ToIntPtr()
         {
             return this.method.MethodHandle.GetFunctionPointer();
         }
     }
 
-    private sealed partial class abq : aar
+    private sealed partial class NativeIntValue : VmScalar
     {
         /// <summary>
-        /// Raw pointer value that __n765d17d765e9bcab76fd708f and A956616B return unchanged.
+        /// Raw pointer value that GetValue and ToIntPtr return unchanged.
         /// </summary>
         private IntPtr value;
         /// <summary>
         /// Numeric companion built by CreateNumeric from value. All the other conversions and
-        /// D48C3229 forward to it, so it must be rebuilt whenever value changes.
+        /// ConvertTo forward to it, so it must be rebuilt whenever value changes.
         /// </summary>
-        private aaq numeric;
+        private VmValue numeric;
 
-        public abq(IntPtr value)
+        public NativeIntValue(IntPtr value)
         {
-            this.__n3bc2e2052a98dc05973af84e(value);
+            this.SetValue(value);
         }
 
         /// <summary>
         /// Chooses the width by process bitness. On a 64-bit process a pointer of 16 becomes
-        /// aat(16). On a 32-bit process F3B4B821 always fits, because IntPtr is itself 4 bytes.
+        /// Int64Value(16). On a 32-bit process ToInt32 always fits, because IntPtr is itself 4 bytes.
         /// </summary>
-        private static aaq CreateNumeric(IntPtr pointer)
+        private static VmValue CreateNumeric(IntPtr pointer)
         {
             if (IntPtr.Size == 4)
             {
                 int value32 = pointer.ToInt32();
-                return new aas(value32);
+                return new Int32Value(value32);
             }
             long value64 = pointer.ToInt64();
-            return new aat(value64);
+            return new Int64Value(value64);
         }
 
-        public override Type __nc57e3f627a2aaf38bbaa55b5()
+        public override Type GetValueType()
         {
             return typeof(IntPtr);
         }
@@ -222,17 +222,17 @@ public partial class aai
         /// Reports the companion's type code rather than anything specific to IntPtr, so callers
         /// treat the value as a plain 32- or 64-bit integer.
         /// </summary>
-        public override TypeCode __nd6e7e97bc9ea580e61f5a48c()
+        public override TypeCode GetTypeCode()
         {
-            return this.numeric.__nd6e7e97bc9ea580e61f5a48c();
+            return this.numeric.GetTypeCode();
         }
 
-        public override aaq __n3621f36c4b023322c5d2f2f2()
+        public override VmValue Clone()
         {
-            return new abq(this.value);
+            return new NativeIntValue(this.value);
         }
 
-        public override object __n765d17d765e9bcab76fd708f()
+        public override object GetValue()
         {
             return this.value;
         }
@@ -242,247 +242,247 @@ public partial class aai
         /// NullReferenceException. The companion is refreshed right after, keeping both fields in
         /// step.
         /// </summary>
-        public override void __n3bc2e2052a98dc05973af84e(object value)
+        public override void SetValue(object value)
         {
             this.value = (IntPtr)value;
             this.numeric = CreateNumeric(this.value);
         }
 
-        public override bool __nbe2b39663b21cdcdaca64e0d()
+        public override bool IsTrue()
         {
             return this.value != IntPtr.Zero;
         }
 
-        public override sbyte __nae6db5ca56a8712877e8e9db()
+        public override sbyte ToSByte()
         {
-            return this.numeric.__nae6db5ca56a8712877e8e9db();
+            return this.numeric.ToSByte();
         }
 
-        public override short F70FAC08()
+        public override short ToInt16()
         {
-            return this.numeric.F70FAC08();
+            return this.numeric.ToInt16();
         }
 
-        public override int F3B4B821()
+        public override int ToInt32()
         {
-            return this.numeric.F3B4B821();
+            return this.numeric.ToInt32();
         }
 
-        public override long C4628010()
+        public override long ToInt64()
         {
-            return this.numeric.C4628010();
+            return this.numeric.ToInt64();
         }
 
-        public override byte __n51522fc3e1d5b2d477472e35()
+        public override byte ToByte()
         {
-            return this.numeric.__n51522fc3e1d5b2d477472e35();
+            return this.numeric.ToByte();
         }
 
-        public override ushort CC107EB2()
+        public override ushort ToUInt16()
         {
-            return this.numeric.CC107EB2();
+            return this.numeric.ToUInt16();
         }
 
-        public override uint __ndb5fc509ddcfd427abcb2279()
+        public override uint ToUInt32()
         {
-            return this.numeric.__ndb5fc509ddcfd427abcb2279();
+            return this.numeric.ToUInt32();
         }
 
-        public override ulong __n3ebe931c9d54c81957f0303e()
+        public override ulong ToUInt64()
         {
-            return this.numeric.__n3ebe931c9d54c81957f0303e();
+            return this.numeric.ToUInt64();
         }
 
-        public override float AB4B77F8()
+        public override float ToSingle()
         {
-            return this.numeric.AB4B77F8();
+            return this.numeric.ToSingle();
         }
 
-        public override double __n33f332db5fada3fded90ed63()
+        public override double ToDouble()
         {
-            return this.numeric.__n33f332db5fada3fded90ed63();
+            return this.numeric.ToDouble();
         }
 
         /// <summary>
         /// Skips the companion and returns the stored pointer directly.
         /// </summary>
-        public override IntPtr A956616B()
+        public override IntPtr ToIntPtr()
         {
             return this.value;
         }
 
-        public override UIntPtr __n17a5386d589d9be9160938b4()
+        public override UIntPtr ToUIntPtr()
         {
-            return this.numeric.__n17a5386d589d9be9160938b4();
+            return this.numeric.ToUIntPtr();
         }
 
-        public override object D48C3229(Type type, bool flag)
+        public override object ConvertTo(Type type, bool asUnsigned)
         {
-            return this.numeric.D48C3229(type, flag);
+            return this.numeric.ConvertTo(type, asUnsigned);
         }
     }
 
-    private sealed partial class abr : aar
+    private sealed partial class NativeUIntValue : VmScalar
     {
         /// <summary>
-        /// Raw unsigned pointer value. Only __n765d17d765e9bcab76fd708f and __n17a5386d589d9be9160938b4 return it unchanged.
+        /// Raw unsigned pointer value. Only GetValue and ToUIntPtr return it unchanged.
         /// </summary>
         private UIntPtr value;
-        private aaq numeric;
+        private VmValue numeric;
 
-        public abr(UIntPtr value)
+        public NativeUIntValue(UIntPtr value)
         {
-            this.__n3bc2e2052a98dc05973af84e(value);
+            this.SetValue(value);
         }
 
         /// <summary>
         /// Keeps the bit pattern and reinterprets it as signed. On a 32-bit process a UIntPtr of
-        /// 4294967295 becomes aas(-1). On a 64-bit process values above long.MaxValue likewise
-        /// become negative aat values.
+        /// 4294967295 becomes Int32Value(-1). On a 64-bit process values above long.MaxValue likewise
+        /// become negative Int64Value values.
         /// </summary>
-        private static aaq CreateNumeric(UIntPtr pointer)
+        private static VmValue CreateNumeric(UIntPtr pointer)
         {
             if (IntPtr.Size == 4)
             {
                 uint value32 = pointer.ToUInt32();
-                return new aas((int)value32);
+                return new Int32Value((int)value32);
             }
             ulong value64 = pointer.ToUInt64();
-            return new aat((long)value64);
+            return new Int64Value((long)value64);
         }
 
-        public override Type __nc57e3f627a2aaf38bbaa55b5()
+        public override Type GetValueType()
         {
             return typeof(UIntPtr);
         }
 
-        public override TypeCode __nd6e7e97bc9ea580e61f5a48c()
+        public override TypeCode GetTypeCode()
         {
-            return this.numeric.__nd6e7e97bc9ea580e61f5a48c();
+            return this.numeric.GetTypeCode();
         }
 
-        public override aaq __n3621f36c4b023322c5d2f2f2()
+        public override VmValue Clone()
         {
-            return new abr(this.value);
+            return new NativeUIntValue(this.value);
         }
 
-        public override object __n765d17d765e9bcab76fd708f()
+        public override object GetValue()
         {
             return this.value;
         }
 
         /// <summary>
-        /// Same unboxing rules as abq: a wrong type throws InvalidCastException and null
+        /// Same unboxing rules as NativeIntValue: a wrong type throws InvalidCastException and null
         /// throws NullReferenceException. The signed companion is then rebuilt from the new value.
         /// </summary>
-        public override void __n3bc2e2052a98dc05973af84e(object value)
+        public override void SetValue(object value)
         {
             this.value = (UIntPtr)value;
             this.numeric = CreateNumeric(this.value);
         }
 
-        public override bool __nbe2b39663b21cdcdaca64e0d()
+        public override bool IsTrue()
         {
             return this.value != UIntPtr.Zero;
         }
 
-        public override sbyte __nae6db5ca56a8712877e8e9db()
+        public override sbyte ToSByte()
         {
-            return this.numeric.__nae6db5ca56a8712877e8e9db();
+            return this.numeric.ToSByte();
         }
 
-        public override short F70FAC08()
+        public override short ToInt16()
         {
-            return this.numeric.F70FAC08();
+            return this.numeric.ToInt16();
         }
 
-        public override int F3B4B821()
+        public override int ToInt32()
         {
-            return this.numeric.F3B4B821();
+            return this.numeric.ToInt32();
         }
 
-        public override long C4628010()
+        public override long ToInt64()
         {
-            return this.numeric.C4628010();
+            return this.numeric.ToInt64();
         }
 
-        public override byte __n51522fc3e1d5b2d477472e35()
+        public override byte ToByte()
         {
-            return this.numeric.__n51522fc3e1d5b2d477472e35();
+            return this.numeric.ToByte();
         }
 
-        public override ushort CC107EB2()
+        public override ushort ToUInt16()
         {
-            return this.numeric.CC107EB2();
+            return this.numeric.ToUInt16();
         }
 
-        public override uint __ndb5fc509ddcfd427abcb2279()
+        public override uint ToUInt32()
         {
-            return this.numeric.__ndb5fc509ddcfd427abcb2279();
+            return this.numeric.ToUInt32();
         }
 
-        public override ulong __n3ebe931c9d54c81957f0303e()
+        public override ulong ToUInt64()
         {
-            return this.numeric.__n3ebe931c9d54c81957f0303e();
+            return this.numeric.ToUInt64();
         }
 
-        public override float AB4B77F8()
+        public override float ToSingle()
         {
-            return this.numeric.AB4B77F8();
+            return this.numeric.ToSingle();
         }
 
-        public override double __n33f332db5fada3fded90ed63()
+        public override double ToDouble()
         {
-            return this.numeric.__n33f332db5fada3fded90ed63();
+            return this.numeric.ToDouble();
         }
 
         /// <summary>
         /// Goes through the signed companion, so the bit pattern is kept even when the unsigned
         /// value exceeds the signed range.
         /// </summary>
-        public override IntPtr A956616B()
+        public override IntPtr ToIntPtr()
         {
-            return this.numeric.A956616B();
+            return this.numeric.ToIntPtr();
         }
 
         /// <summary>
         /// Returns the stored unsigned value directly, so the full unsigned range survives here.
         /// </summary>
-        public override UIntPtr __n17a5386d589d9be9160938b4()
+        public override UIntPtr ToUIntPtr()
         {
             return this.value;
         }
 
-        public override object D48C3229(Type type, bool flag)
+        public override object ConvertTo(Type type, bool asUnsigned)
         {
-            return this.numeric.D48C3229(type, flag);
+            return this.numeric.ConvertTo(type, asUnsigned);
         }
     }
 
-    private sealed partial class abs : aar
+    private sealed partial class EnumValue : VmScalar
     {
         /// <summary>
-        /// Boxed enum value whose concrete enum type __nc57e3f627a2aaf38bbaa55b5 reports.
+        /// Boxed enum value whose concrete enum type GetValueType reports.
         /// </summary>
         private Enum value;
         /// <summary>
-        /// Integer companion built from the enum's underlying value. __n31758162d0c2d03cf9bacc53, __nd6e7e97bc9ea580e61f5a48c and
+        /// Integer companion built from the enum's underlying value. ToUnderlying, GetTypeCode and
         /// every numeric conversion are forwarded to it.
         /// </summary>
-        private aaq numeric;
+        private VmValue numeric;
 
-        public abs(Enum value)
+        public EnumValue(Enum value)
         {
-            this.__n3bc2e2052a98dc05973af84e(value);
+            this.SetValue(value);
         }
 
         /// <summary>
         /// Switches on the enum's underlying type code. Unsigned types up to 32 bits are read as
         /// uint and bit-cast to int, so an underlying value of 3000000000 becomes
-        /// aas(-1294967296). UInt64 is bit-cast to long in the same way. Any other underlying
+        /// Int32Value(-1294967296). UInt64 is bit-cast to long in the same way. Any other underlying
         /// type code throws InvalidOperationException.
         /// </summary>
-        private static aaq CreateNumeric(Enum value)
+        private static VmValue CreateNumeric(Enum value)
         {
             TypeCode typeCode = value.GetTypeCode();
             switch (typeCode)
@@ -492,24 +492,24 @@ public partial class aai
                 case TypeCode.UInt32:
                     {
                         uint unsigned32 = Convert.ToUInt32(value);
-                        return new aas((int)unsigned32);
+                        return new Int32Value((int)unsigned32);
                     }
                 case TypeCode.SByte:
                 case TypeCode.Int16:
                 case TypeCode.Int32:
                     {
                         int value32 = Convert.ToInt32(value);
-                        return new aas(value32);
+                        return new Int32Value(value32);
                     }
                 case TypeCode.Int64:
                     {
                         long value64 = Convert.ToInt64(value);
-                        return new aat(value64);
+                        return new Int64Value(value64);
                     }
                 case TypeCode.UInt64:
                     {
                         ulong unsigned64 = Convert.ToUInt64(value);
-                        return new aat((long)unsigned64);
+                        return new Int64Value((long)unsigned64);
                     }
             }
             throw new InvalidOperationException();
@@ -519,27 +519,27 @@ public partial class aai
         /// Hands back the companion's underlying value, which drops the enum type and leaves only
         /// the integer.
         /// </summary>
-        public override aar __n31758162d0c2d03cf9bacc53()
+        public override VmScalar ToUnderlying()
         {
-            return this.numeric.__n31758162d0c2d03cf9bacc53();
+            return this.numeric.ToUnderlying();
         }
 
-        public override Type __nc57e3f627a2aaf38bbaa55b5()
+        public override Type GetValueType()
         {
             return this.value.GetType();
         }
 
-        public override TypeCode __nd6e7e97bc9ea580e61f5a48c()
+        public override TypeCode GetTypeCode()
         {
-            return this.numeric.__nd6e7e97bc9ea580e61f5a48c();
+            return this.numeric.GetTypeCode();
         }
 
-        public override aaq __n3621f36c4b023322c5d2f2f2()
+        public override VmValue Clone()
         {
-            return new abs(this.value);
+            return new EnumValue(this.value);
         }
 
-        public override object __n765d17d765e9bcab76fd708f()
+        public override object GetValue()
         {
             return this.value;
         }
@@ -548,7 +548,7 @@ public partial class aai
         /// Null is rejected explicitly with ArgumentException, and a non-Enum argument fails the
         /// cast. Only after both checks pass is the companion rebuilt.
         /// </summary>
-        public override void __n3bc2e2052a98dc05973af84e(object value)
+        public override void SetValue(object value)
         {
             if (value == null)
             {
@@ -558,77 +558,77 @@ public partial class aai
             this.numeric = CreateNumeric(this.value);
         }
 
-        public override byte __n51522fc3e1d5b2d477472e35()
+        public override byte ToByte()
         {
-            return this.numeric.__n51522fc3e1d5b2d477472e35();
+            return this.numeric.ToByte();
         }
 
-        public override sbyte __nae6db5ca56a8712877e8e9db()
+        public override sbyte ToSByte()
         {
-            return this.numeric.__nae6db5ca56a8712877e8e9db();
+            return this.numeric.ToSByte();
         }
 
-        public override short F70FAC08()
+        public override short ToInt16()
         {
-            return this.numeric.F70FAC08();
+            return this.numeric.ToInt16();
         }
 
-        public override ushort CC107EB2()
+        public override ushort ToUInt16()
         {
-            return this.numeric.CC107EB2();
+            return this.numeric.ToUInt16();
         }
 
-        public override int F3B4B821()
+        public override int ToInt32()
         {
-            return this.numeric.F3B4B821();
+            return this.numeric.ToInt32();
         }
 
-        public override uint __ndb5fc509ddcfd427abcb2279()
+        public override uint ToUInt32()
         {
-            return this.numeric.__ndb5fc509ddcfd427abcb2279();
+            return this.numeric.ToUInt32();
         }
 
-        public override long C4628010()
+        public override long ToInt64()
         {
-            return this.numeric.C4628010();
+            return this.numeric.ToInt64();
         }
 
-        public override ulong __n3ebe931c9d54c81957f0303e()
+        public override ulong ToUInt64()
         {
-            return this.numeric.__n3ebe931c9d54c81957f0303e();
+            return this.numeric.ToUInt64();
         }
 
-        public override float AB4B77F8()
+        public override float ToSingle()
         {
-            return this.numeric.AB4B77F8();
+            return this.numeric.ToSingle();
         }
 
-        public override double __n33f332db5fada3fded90ed63()
+        public override double ToDouble()
         {
-            return this.numeric.__n33f332db5fada3fded90ed63();
+            return this.numeric.ToDouble();
         }
 
         /// <summary>
         /// Picks the 4- or 8-byte conversion to match pointer size, so the companion's value is
         /// never narrowed on a 64-bit process.
         /// </summary>
-        public override IntPtr A956616B()
+        public override IntPtr ToIntPtr()
         {
-            return new IntPtr(IntPtr.Size == 4 ? this.F3B4B821() : this.C4628010());
+            return new IntPtr(IntPtr.Size == 4 ? this.ToInt32() : this.ToInt64());
         }
 
-        public override UIntPtr __n17a5386d589d9be9160938b4()
+        public override UIntPtr ToUIntPtr()
         {
-            return new UIntPtr((IntPtr.Size == 4) ? this.__ndb5fc509ddcfd427abcb2279() : this.__n3ebe931c9d54c81957f0303e());
+            return new UIntPtr((IntPtr.Size == 4) ? this.ToUInt32() : this.ToUInt64());
         }
 
-        public override object D48C3229(Type type, bool flag)
+        public override object ConvertTo(Type type, bool asUnsigned)
         {
-            return this.numeric.D48C3229(type, flag);
+            return this.numeric.ConvertTo(type, asUnsigned);
         }
     }
 
-    private sealed partial class PointerReference : abk
+    private sealed partial class PointerReference : VmReference
     {
         /// <summary>
         /// Unmanaged address that every read and write accesses directly. The code never checks it
@@ -636,8 +636,8 @@ public partial class aai
         /// </summary>
         private IntPtr address;
         /// <summary>
-        /// Decides how __n765d17d765e9bcab76fd708f and __n3bc2e2052a98dc05973af84e treat the memory: value types are marshalled as whole
-        /// structures, while other types restrict __n3bc2e2052a98dc05973af84e to primitive writes.
+        /// Decides how GetValue and SetValue treat the memory: value types are marshalled as whole
+        /// structures, while other types restrict SetValue to primitive writes.
         /// </summary>
         private Type targetType;
 
@@ -648,20 +648,20 @@ public partial class aai
         }
 
         /// <summary>
-        /// Reports the reflection Pointer type rather than targetType, and __nd6e7e97bc9ea580e61f5a48c returns
+        /// Reports the reflection Pointer type rather than targetType, and GetTypeCode returns
         /// Empty, so the slot is not treated as a primitive.
         /// </summary>
-        public override Type __nc57e3f627a2aaf38bbaa55b5()
+        public override Type GetValueType()
         {
             return typeof(Pointer);
         }
 
-        public override TypeCode __nd6e7e97bc9ea580e61f5a48c()
+        public override TypeCode GetTypeCode()
         {
             return TypeCode.Empty;
         }
 
-        public override aaq __n3621f36c4b023322c5d2f2f2()
+        public override VmValue Clone()
         {
             return new PointerReference(this.address, this.targetType);
         }
@@ -671,7 +671,7 @@ public partial class aai
         /// returned object are not written back. Non-value target types throw
         /// InvalidOperationException.
         /// </summary>
-        public override object __n765d17d765e9bcab76fd708f()
+        public override object GetValue()
         {
             if (this.targetType.IsValueType)
             {
@@ -684,7 +684,7 @@ public partial class aai
         /// Null is always rejected. For a value-type target the whole structure is marshalled in,
         /// and passing false means whatever the address held before is not released first.
         /// </summary>
-        public override void __n3bc2e2052a98dc05973af84e(object value)
+        public override void SetValue(object value)
         {
             if (value == null)
             {
@@ -731,7 +731,7 @@ public partial class aai
                     Marshal.WriteInt64(this.address, (long)Convert.ToUInt64(value));
                     return;
                 // Floating-point values are written as their raw bits, so 1.0f is stored as the
-                // integer bit pattern of that float. The read-back in AB4B77F8 uses the same
+                // integer bit pattern of that float. The read-back in ToSingle uses the same
                 // machine byte order. Type codes without a case, such as Boolean, Decimal or
                 // String, fall through to the ArgumentException.
                 case TypeCode.Single:
@@ -748,64 +748,64 @@ public partial class aai
         /// Each conversion reads exactly the width of the type it returns, regardless of
         /// targetType, and reinterprets the bits. An unsigned byte of 255 comes back as -1 here.
         /// </summary>
-        public override sbyte __nae6db5ca56a8712877e8e9db()
+        public override sbyte ToSByte()
         {
             return (sbyte)Marshal.ReadByte(this.address);
         }
 
-        public override short F70FAC08()
+        public override short ToInt16()
         {
             return Marshal.ReadInt16(this.address);
         }
 
-        public override int F3B4B821()
+        public override int ToInt32()
         {
             return Marshal.ReadInt32(this.address);
         }
 
-        public override long C4628010()
+        public override long ToInt64()
         {
             return Marshal.ReadInt64(this.address);
         }
 
         /// <summary>
-        /// Reads 2 bytes, matching the width that __n3bc2e2052a98dc05973af84e writes for a Char.
+        /// Reads 2 bytes, matching the width that SetValue writes for a Char.
         /// </summary>
-        public override char EDD0DFAF()
+        public override char ToChar()
         {
             return (char)Marshal.ReadInt16(this.address);
         }
 
-        public override byte __n51522fc3e1d5b2d477472e35()
+        public override byte ToByte()
         {
             return Marshal.ReadByte(this.address);
         }
 
-        public override ushort CC107EB2()
+        public override ushort ToUInt16()
         {
             return (ushort)Marshal.ReadInt16(this.address);
         }
 
-        public override uint __ndb5fc509ddcfd427abcb2279()
+        public override uint ToUInt32()
         {
             return (uint)Marshal.ReadInt32(this.address);
         }
 
-        public override ulong __n3ebe931c9d54c81957f0303e()
+        public override ulong ToUInt64()
         {
             return (ulong)Marshal.ReadInt64(this.address);
         }
 
         /// <summary>
         /// Reads 4 bytes as an integer and reinterprets the bits as a float, which reverses the
-        /// Single write in __n3bc2e2052a98dc05973af84e.
+        /// Single write in SetValue.
         /// </summary>
-        public override float AB4B77F8()
+        public override float ToSingle()
         {
             return BitConverter.ToSingle(BitConverter.GetBytes(Marshal.ReadInt32(this.address)), 0);
         }
 
-        public override double __n33f332db5fada3fded90ed63()
+        public override double ToDouble()
         {
             return BitConverter.ToDouble(BitConverter.GetBytes(Marshal.ReadInt64(this.address)), 0);
         }
@@ -814,7 +814,7 @@ public partial class aai
         /// Reads 4 or 8 bytes according to process bitness, so a pointer stored at the address is
         /// read back at full width.
         /// </summary>
-        public override IntPtr A956616B()
+        public override IntPtr ToIntPtr()
         {
             return new IntPtr((IntPtr.Size == 4) ? Marshal.ReadInt32(this.address) : Marshal.ReadInt64(this.address));
         }
