@@ -283,7 +283,7 @@ internal sealed class BufferedKLineSession : VehicleSession
   {
     // A frame is accepted only if at least one pass filter matches and no block filter matches.
     // With no filters configured, every frame is dropped.
-    bool passOnly = false;
+    bool pass = false;
     foreach (Filter f in filters)
     {
       // A frame shorter than a filter's mask can never match that filter.
@@ -292,9 +292,9 @@ internal sealed class BufferedKLineSession : VehicleSession
       for (int i = 0; i < f.Mask.Length; i++)
         if ((bytes[i] & f.Mask[i]) != (f.Pattern[i] & f.Mask[i])) { match = false; break; }
       if (match && f.Type == BLOCK_FILTER) return false;
-      if (match && f.Type == PASS_FILTER) passOnly = true;
+      if (match && f.Type == PASS_FILTER) pass = true;
     }
-    return passOnly;
+    return pass;
   }
 
   private void Enqueue(byte[] bytes, uint stamp, uint status = 0)
@@ -379,17 +379,17 @@ internal sealed class BufferedKLineSession : VehicleSession
 
   private void Capture()
   {
-    byte[] chunk = Native(0x0c);
+    byte[] container = Native(0x0c);
     // The container is an 8-byte header holding the big-endian drop and error counters, followed
     // by 8-byte events. Each event has a 32-bit stamp, a 16-bit kind and a 16-bit value.
-    if (chunk.Length < 8 || (chunk.Length - 8) % 8 != 0)
+    if (container.Length < 8 || (container.Length - 8) % 8 != 0)
       throw new JError(ERR_FAILED, "Invalid UART event container");
-    uint count = (uint)((chunk.Length - 8) / 8);
+    uint count = (uint)((container.Length - 8) / 8);
     int fragmentBefore = fragment.Count;
     capturedEvents += count;
     if (count != 0) captureBatches++;
-    uint reportedDropped = U32(chunk, 0);
-    uint reportedErrors = U32(chunk, 4);
+    uint reportedDropped = U32(container, 0);
+    uint reportedErrors = U32(container, 4);
     // Any change in the device drop counter marks the receive queue as overflowed. Any change in
     // the error counter latches a receive fault.
     if (reportedDropped != dropped) overflow = true;
@@ -399,11 +399,11 @@ internal sealed class BufferedKLineSession : VehicleSession
       errors = reportedErrors;
       LatchUartFault("counter=" + errors);
     }
-    for (int offset = 8; offset < chunk.Length; offset += 8)
+    for (int offset = 8; offset < container.Length; offset += 8)
     {
-      uint stamp = U32(chunk, offset);
-      ushort kind = (ushort)(((uint)chunk[offset + 4] << 8) | chunk[offset + 5]);
-      ushort value = (ushort)(((uint)chunk[offset + 6] << 8) | chunk[offset + 7]);
+      uint stamp = U32(container, offset);
+      ushort kind = (ushort)(((uint)container[offset + 4] << 8) | container[offset + 5]);
+      ushort value = (ushort)(((uint)container[offset + 6] << 8) | container[offset + 7]);
       if (kind == 1)
       {
         capturedRx++;
@@ -459,11 +459,11 @@ internal sealed class BufferedKLineSession : VehicleSession
     }
     // Traces the first eight non-empty batches and then every 1024th, to keep the trace small.
     if (count != 0 && (captureBatches <= 8 || captureBatches % 1024 == 0))
-      Trace("UART capture bytes=" + chunk.Length + " events=" + count +
+      Trace("UART capture bytes=" + container.Length + " events=" + count +
             " totalEvents=" + capturedEvents + " totalRx=" + capturedRx +
             " discardedRx=" + discardedRx + " frames=" + completedFrames +
             " fragment=" + fragmentBefore + "->" + fragment.Count +
-            " preview=" + BitConverter.ToString(chunk.Take(104).ToArray()));
+            " preview=" + BitConverter.ToString(container.Take(104).ToArray()));
   }
 
   private void LatchUartFault(string detail, uint code = ERR_INVALID_MSG)
@@ -500,7 +500,7 @@ internal sealed class BufferedKLineSession : VehicleSession
         { Trace(error.Message);
           // Unexpected exceptions are reported as ERR_FAILED while the bridge still reports ready,
           // and as not connected otherwise.
-          failure = (uint)(bridge.IsReady ? ERR_FAILED : ERR_DEVICE_NOT_CONNECTED);
+          failure = bridge.IsReady ? ERR_FAILED : ERR_DEVICE_NOT_CONNECTED;
           stopping = true; }
         if (stopping) break;
         Monitor.Wait(gate, 1);
@@ -593,7 +593,7 @@ internal sealed class BufferedKLineSession : VehicleSession
 
   internal override uint Read(uint wanted, uint timeout, BinaryWriter writer)
   {
-    List<WireMessage> out_ = new List<WireMessage>();
+    List<WireMessage> messages = new List<WireMessage>();
     Stopwatch wait = Stopwatch.StartNew();
     uint err = 0;
     // The output is a count followed by messages. The size budget starts at 8 and adds 24 plus the
@@ -608,20 +608,20 @@ internal sealed class BufferedKLineSession : VehicleSession
         writer.Write(0u);
         return uartFault;
       }
-      while (out_.Count < wanted)
+      while (messages.Count < wanted)
       {
         if (uartFault != 0) { err = uartFault; break; }
-        while (received.Count > 0 && out_.Count < wanted &&
+        while (received.Count > 0 && messages.Count < wanted &&
                size + 24 + received.Peek().Data.Length <= 65536)
         {
           WireMessage m = received.Dequeue();
-          out_.Add(m);
+          messages.Add(m);
           size += 24 + m.Data.Length;
         }
         // Stops when the next frame would exceed the size budget, even if fewer than the wanted
         // number were collected.
         if ((received.Count > 0 && size + 24 + received.Peek().Data.Length > 65536) ||
-            out_.Count == wanted)
+            messages.Count == wanted)
           break;
         if (stopping)
         {
@@ -634,7 +634,7 @@ internal sealed class BufferedKLineSession : VehicleSession
           // With a zero timeout, an empty result is ERR_BUFFER_EMPTY and a partial one succeeds.
           // With a nonzero timeout, running out of time is ERR_TIMEOUT even if some frames were
           // collected.
-          err = timeout == 0 ? (out_.Count == 0 ? ERR_BUFFER_EMPTY : 0) : ERR_TIMEOUT;
+          err = timeout == 0 ? (messages.Count == 0 ? ERR_BUFFER_EMPTY : 0) : ERR_TIMEOUT;
           break;
         }
         // Releases gate while waiting. Enqueue, LatchUartFault, RequestStop and the worker's exit
@@ -643,8 +643,8 @@ internal sealed class BufferedKLineSession : VehicleSession
       }
       // A pending overflow replaces any other result code and is reported only once.
       if (overflow) { overflow = false; err = ERR_BUFFER_OVERFLOW; }
-      writer.Write((uint)out_.Count);
-      foreach (WireMessage m in out_) m.Write(writer);
+      writer.Write((uint)messages.Count);
+      foreach (WireMessage m in messages) m.Write(writer);
       return err;
     }
   }

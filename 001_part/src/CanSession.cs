@@ -273,7 +273,7 @@ sealed class CanSession : VehicleSession {
 			if (payload.Length != 8) return;
 			int total = ((payload[pci] & 0xF) << 8) | payload[pci + 1];
 			if (total <= 7 - pci || total > 4095) return;
-			var assembly = new Assembly { Filter = selected, Bytes = payload.Skip(pci + 2).ToList(), Total = total, Header = full.Take(4 + pci).ToArray(), Last = clock.ElapsedMilliseconds, Stamp = stamp, Flags = (uint)(flags & 0x100) | (pci != 0 ? 0x80u : 0) };
+			var assembly = new Assembly { Filter = selected, Bytes = payload.Skip(pci + 2).ToList(), Total = total, Header = full.Take(4 + pci).ToArray(), Last = clock.ElapsedMilliseconds, Stamp = stamp, Flags = (flags & 0x100) | (pci != 0 ? 0x80u : 0) };
 			// A new first frame replaces any unfinished assembly for the same filter, and a status
 			// 2 record with only the header tells the reader that a segmented message has begun.
 			assemblies[selected.Id] = assembly; Enqueue(assembly.Header, assembly.Flags | 2, stamp);
@@ -381,8 +381,8 @@ sealed class CanSession : VehicleSession {
 	void SendMessage(WireMessage m) {
 		uint identifier = U32(m.Data, 0); Filter filter;
 		if (protocol == 5) {
-			uint id = Transmit(identifier, m.Flags, m.Data.Skip(4).ToArray());
-			if (config[3] != 0) Enqueue(m.Data, 1 | m.Flags & 0x100, id);
+			uint stamp = Transmit(identifier, m.Flags, m.Data.Skip(4).ToArray());
+			if (config[3] != 0) Enqueue(m.Data, 1 | m.Flags & 0x100, stamp);
 			return;
 		}
 		int prefix = (m.Flags & 0x80) != 0 ? 1 : 0, header = 4 + prefix;
@@ -399,9 +399,9 @@ sealed class CanSession : VehicleSession {
 		};
 		// Bodies of up to 7-prefix bytes go as one single frame whose first byte is the length.
 		if (body.Length <= 7 - prefix) {
-			uint id = Transmit(identifier, m.Flags, envelope(new[] { (byte)body.Length }.Concat(body).ToArray()));
-			Enqueue(m.Data.Take(header).ToArray(), 9 | m.Flags & 0x180, id);
-			if (config[3] != 0) Enqueue(m.Data, 1 | m.Flags & 0x180, id);
+			uint stamp = Transmit(identifier, m.Flags, envelope(new[] { (byte)body.Length }.Concat(body).ToArray()));
+			Enqueue(m.Data.Take(header).ToArray(), 9 | m.Flags & 0x180, stamp);
+			if (config[3] != 0) Enqueue(m.Data, 1 | m.Flags & 0x180, stamp);
 			return;
 		}
 		if (filter == null) throw new JError(23, "No flow control filter for outgoing ISO15765 address");
@@ -463,8 +463,8 @@ sealed class CanSession : VehicleSession {
 				// means it failed with the code in byte 1, or 7 if that byte is 0; any value other
 				// than 2 means lost ownership.
 				if (status[0] == 3) {
-					uint id = U32(status, 4); Enqueue(message.Data.Take(header).ToArray(), 9 | message.Flags & 0x180, id);
-					if (config[3] != 0) Enqueue(message.Data, 1 | message.Flags & 0x180, id);
+					uint stamp = U32(status, 4); Enqueue(message.Data.Take(header).ToArray(), 9 | message.Flags & 0x180, stamp);
+					if (config[3] != 0) Enqueue(message.Data, 1 | message.Flags & 0x180, stamp);
 					return;
 				}
 				if (status[0] == 4) throw new JError((uint)(status[1] != 0 ? status[1] : 7), "Device ISO15765 transfer failed");
@@ -532,16 +532,16 @@ sealed class CanSession : VehicleSession {
 	/// </summary>
 	internal override uint Read(uint count, uint timeout, BinaryWriter w) {
 		List<WireMessage> items = new List<WireMessage>(); Stopwatch watch = Stopwatch.StartNew();
-		uint status = 0; int body = 8;
+		uint status = 0; int size = 8;
 		lock (receiveGate) {
 			// Takes messages already queued before any waiting.
-			while (received.Count > 0 && items.Count < count && body + 24 + received.Peek().Data.Length <= 65536) { var m=received.Dequeue(); items.Add(m); body += 24 + m.Data.Length; }
+			while (received.Count > 0 && items.Count < count && size + 24 + received.Peek().Data.Length <= 65536) { var m=received.Dequeue(); items.Add(m); size += 24 + m.Data.Length; }
 			// Waits only if the size limit has not been reached and fewer than count messages were
 			// taken.
-			if (!(received.Count > 0 && body + 24 + received.Peek().Data.Length > 65536) && items.Count != count) {
+			if (!(received.Count > 0 && size + 24 + received.Peek().Data.Length > 65536) && items.Count != count) {
 			// Returns status 8 or the failure code when stopping; on timeout, 16 when timeout 0
 			// found nothing, 0 when it found some, else 9.
-			while (true) { if (stopping) { status = failure == 0 ? (uint)8 : failure; break; } long remaining = (long)timeout - watch.ElapsedMilliseconds; if (remaining <= 0) { status = (uint)(timeout == 0 ? (items.Count == 0 ? 16 : 0) : 9); break; } Monitor.Wait(receiveGate, (int)remaining); while (received.Count > 0 && items.Count < count && body + 24 + received.Peek().Data.Length <= 65536) { var m=received.Dequeue(); items.Add(m); body += 24 + m.Data.Length; } if (!(received.Count > 0 && body + 24 + received.Peek().Data.Length > 65536) && items.Count == count) break; }
+			while (true) { if (stopping) { status = failure == 0 ? 8 : failure; break; } long remaining = timeout - watch.ElapsedMilliseconds; if (remaining <= 0) { status = (uint)(timeout == 0 ? (items.Count == 0 ? 16 : 0) : 9); break; } Monitor.Wait(receiveGate, (int)remaining); while (received.Count > 0 && items.Count < count && size + 24 + received.Peek().Data.Length <= 65536) { var m=received.Dequeue(); items.Add(m); size += 24 + m.Data.Length; } if (!(received.Count > 0 && size + 24 + received.Peek().Data.Length > 65536) && items.Count == count) break; }
 			}
 			// An overflow since the last read replaces the status with 18 and is then cleared.
 			if (overflow) { overflow = false; status = 18; } w.Write((uint)items.Count); foreach (var m in items) m.Write(w); return status;
@@ -645,7 +645,7 @@ sealed class CanSession : VehicleSession {
 			// ISO 15765 periodic messages must be single frames; the body becomes length byte then
 			// data, or address byte, length and data with extended addressing, padded to 8 with
 			// flag 0x40.
-			if (protocol == 6) { int p = (message.Flags & 0x80) != 0 ? 1 : 0; if (body.Length - p > 7 - p) throw new JError(10, "Periodic ISO15765 requires a single frame"); body = p == 0 ? new[] { (byte)body.Length }.Concat(body).ToArray() : new[] { body[0], (byte)(body.Length - 1) }.Concat(body.Skip(1)).ToArray(); if ((message.Flags & 0x40) != 0) Array.Resize(ref body, 8); }
+			if (protocol == 6) { int prefix = (message.Flags & 0x80) != 0 ? 1 : 0; if (body.Length - prefix > 7 - prefix) throw new JError(10, "Periodic ISO15765 requires a single frame"); body = prefix == 0 ? new[] { (byte)body.Length }.Concat(body).ToArray() : new[] { body[0], (byte)(body.Length - 1) }.Concat(body.Skip(1)).ToArray(); if ((message.Flags & 0x40) != 0) Array.Resize(ref body, 8); }
 			int slot = Enumerable.Range(0, 10).First(i => !periodic.Values.Contains(i));
 			// The device request holds slot, enable 1, device id, flags with 0x20000000 for ISO
 			// 15765, the 4-byte identifier, the interval, the body length and the body.

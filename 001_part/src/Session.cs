@@ -265,7 +265,7 @@ sealed class KLineSession:VehicleSession
                         {
                             // A status-9 poll error just means no data arrived this time; any
                             // other bridge error ends the loop.
-                            if(ex.Status!=9)throw;
+                            if(ex.Status!=BridgeStatus.DeviceTimeout)throw;
                         }
                     }
                 }
@@ -444,7 +444,7 @@ sealed class KLineSession:VehicleSession
                     }
                     catch(DeviceBridgeException ex)
                     {
-                        if(ex.Status!=9)throw;
+                        if(ex.Status!=BridgeStatus.DeviceTimeout)throw;
                         confirmed=true;
                         break;
                     }
