@@ -109,8 +109,8 @@ public class J2534Tests : IDisposable
     [Fact]
     public void WireMessageRejectsOversizedExtraBeyondLengthAndTruncatedData()
     {
-        Func<uint, uint, int, BinaryReader> frame = (length, extra, data) => new BinaryReader(new MemoryStream(
-            new uint[] { 4, 0, 0, 0, length, extra }.SelectMany(BitConverter.GetBytes).Concat(new byte[data]).ToArray()));
+        Func<uint, uint, int, BinaryReader> frame = (length, extra, actualLength) => new BinaryReader(new MemoryStream(
+            new uint[] { 4, 0, 0, 0, length, extra }.SelectMany(BitConverter.GetBytes).Concat(new byte[actualLength]).ToArray()));
         Assert.Equal(4128, WireMessage.Read(frame(4128, 4128, 4128)).Data.Length);
         foreach (var bad in new[] { frame(4129, 0, 4129), frame(4, 5, 4), frame(4, 0, 3) })
             Assert.Equal(0x0Au, Assert.Throws<JError>(() => WireMessage.Read(bad)).Code);

@@ -241,9 +241,9 @@ internal sealed class CylenorDeviceBridge
                 // 3, the sequence at 4 to 7, the native status at 8 to 11 and the data length at
                 // 12 and 13, and bytes 14 and 15 must be zero. The data length plus 16 must equal
                 // the length read, so a length of 40 means 24 data bytes.
-                var data = (response[12] << 8) | response[13];
+                var dataLength = (response[12] << 8) | response[13];
                 if (response[0] != 1 || response[1] != operation || U32(response, 4) != current
-                    || data + 16 != (Int32)length || response[14] != 0 || response[15] != 0) {
+                    || dataLength + 16 != (Int32)length || response[14] != 0 || response[15] != 0) {
                     throw new InvalidOperationException("Bridge response identity mismatch");
                 }
 
@@ -255,7 +255,7 @@ internal sealed class CylenorDeviceBridge
                 }
 
                 trace("complete");
-                return response.Skip(16).Take(data).ToArray();
+                return response.Skip(16).Take(dataLength).ToArray();
             } catch (DeviceBridgeException ex) {
                 forceDiagnostic = true;
                 trace(ex.Message);

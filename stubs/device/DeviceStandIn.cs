@@ -193,21 +193,21 @@ internal sealed class DeviceStandIn : Tooldal.ICom
     {
         var checksum = wire.Length > 1 && Sum(wire.Take(wire.Length - 1)) == wire[wire.Length - 1];
         var frame = checksum ? wire.Take(wire.Length - 1).ToArray() : wire;
-        var header = frame[0] == 0x68 ? 3 : ((frame[0] & 0xC0) != 0 ? 3 : 1) + ((frame[0] & 0x3F) == 0 ? 1 : 0);
-        var request = frame.Skip(header).ToArray();
+        var headerLength = frame[0] == 0x68 ? 3 : ((frame[0] & 0xC0) != 0 ? 3 : 1) + ((frame[0] & 0x3F) == 0 ? 1 : 0);
+        var request = frame.Skip(headerLength).ToArray();
         var data = new[] { (Byte)(request[0] + 0x40) }.Concat(request[0] == 0x81 ? Keywords : request.Skip(1)).ToArray();
-        var head = frame.Take(header).ToArray();
+        var head = frame.Take(headerLength).ToArray();
         if (frame[0] == 0x68) {
             head = new Byte[] { 0x48, 0x6B, 0x10 };
         } else {
-            if (header >= 3) {
+            if (headerLength >= 3) {
                 head[1] = frame[2]; head[2] = frame[1];
             }
 
             if ((frame[0] & 0x3F) != 0) {
                 head[0] = (Byte)((frame[0] & 0xC0) | data.Length);
             } else {
-                head[header - 1] = (Byte)data.Length;
+                head[headerLength - 1] = (Byte)data.Length;
             }
         }
 
@@ -252,7 +252,7 @@ internal sealed class DeviceStandIn : Tooldal.ICom
     /// <summary>
     /// BufferedKLineSession's operations (command 16).
     /// </summary>
-    private Byte[] Uart(Byte operation, Byte[] d)
+    private Byte[] Uart(Byte operation, Byte[] body)
     {
         switch (operation) {
         case 0x0c:
@@ -266,14 +266,14 @@ internal sealed class DeviceStandIn : Tooldal.ICom
             this.events.RemoveRange(0, count);
             return chunk;
         case 0x0d:
-            this.LineSend((d[0] << 8) | d[1], d.Skip(2).ToArray());
+            this.LineSend((body[0] << 8) | body[1], body.Skip(2).ToArray());
             return new Byte[0];
         case 0x1e:
-            this.stagedToken = (UInt16)((d[0] << 8) | d[1]);
-            this.staged = new Byte[(d[2] << 8) | d[3]];
+            this.stagedToken = (UInt16)((body[0] << 8) | body[1]);
+            this.staged = new Byte[(body[2] << 8) | body[3]];
             return new Byte[0];
         case 0x1f:
-            Buffer.BlockCopy(d, 2, this.staged, (d[0] << 8) | d[1], d.Length - 2);
+            Buffer.BlockCopy(body, 2, this.staged, (body[0] << 8) | body[1], body.Length - 2);
             return new Byte[0];
         case 0x20:
             this.LineSend(this.stagedToken, this.staged);
@@ -282,21 +282,21 @@ internal sealed class DeviceStandIn : Tooldal.ICom
             this.staged = null;
             return new Byte[0];
         case 0x0f:
-            return Be(this.Now()).Concat(this.LineAnswer(d.Skip(6).ToArray())).ToArray();
+            return Be(this.Now()).Concat(this.LineAnswer(body.Skip(6).ToArray())).ToArray();
         case 0x10:
             return Keywords;
         case 0x11:
-            if (d[1] == 1) {
-                this.linePeriodic[d[0]] = new Periodic { Interval = U32(d, 2) / 1000, Data = d.Skip(6).ToArray() };
+            if (body[1] == 1) {
+                this.linePeriodic[body[0]] = new Periodic { Interval = U32(body, 2) / 1000, Data = body.Skip(6).ToArray() };
             } else {
-                this.linePeriodic.Remove(d[0]);
+                this.linePeriodic.Remove(body[0]);
             }
 
             return new Byte[0];
         case 0x12:
-            if (d[0] == 8) {
+            if (body[0] == 8) {
                 this.events.Clear();
-            } else if (d[0] == 9) {
+            } else if (body[0] == 9) {
                 this.linePeriodic.Clear();
             }
 
@@ -318,7 +318,7 @@ internal sealed class DeviceStandIn : Tooldal.ICom
     /// <summary>
     /// CanSession's operations and KLineSession's five-baud init (command 14).
     /// </summary>
-    private Byte[] Native(Byte operation, Byte[] d)
+    private Byte[] Native(Byte operation, Byte[] body)
     {
         switch (operation) {
         case 1:
@@ -326,7 +326,7 @@ internal sealed class DeviceStandIn : Tooldal.ICom
             return Be(10).Concat(Be(this.isotp ? 4u : 0u)).Concat(Be(10)).ToArray();
         case 4:
             var stamp = this.Now();
-            this.Bus(U32(d, 4), U32(d, 0), d.Skip(9).Take(d[8]).ToArray());
+            this.Bus(U32(body, 4), U32(body, 0), body.Skip(9).Take(body[8]).ToArray());
             return Be(stamp);
         case 5:
             foreach (var p in this.Due(this.canPeriodic)) {
@@ -345,19 +345,19 @@ internal sealed class DeviceStandIn : Tooldal.ICom
             this.frames.Clear();
             return new Byte[0];
         case 8:
-            if (d[1] == 1) {
-                this.flowSlots[d[0]] = d;
+            if (body[1] == 1) {
+                this.flowSlots[body[0]] = body;
             } else {
-                this.flowSlots.Remove(d[0]);
+                this.flowSlots.Remove(body[0]);
             }
 
             return new Byte[0];
         case 9:
-            if (d[1] == 1) {
-                this.canPeriodic[d[0]] = new Periodic { Flags = U32(d, 3), Id = U32(d, 7), Interval = U32(d, 11),
-                    Data = d.Skip(16).Take(d[15]).ToArray() };
+            if (body[1] == 1) {
+                this.canPeriodic[body[0]] = new Periodic { Flags = U32(body, 3), Id = U32(body, 7), Interval = U32(body, 11),
+                    Data = body.Skip(16).Take(body[15]).ToArray() };
             } else {
-                this.canPeriodic.Remove(d[0]);
+                this.canPeriodic.Remove(body[0]);
             }
 
             return new Byte[0];
@@ -374,13 +374,13 @@ internal sealed class DeviceStandIn : Tooldal.ICom
             // Loopback and bit timing.
             return new Byte[0];
         case 21:
-            this.transferFlags = U32(d, 1);
-            this.transferId = U32(d, 5);
-            this.transfer = new Byte[(d[9] << 8) | d[10]];
+            this.transferFlags = U32(body, 1);
+            this.transferId = U32(body, 5);
+            this.transfer = new Byte[(body[9] << 8) | body[10]];
             this.transferStatus = new Byte[] { 1, 0, 0, 0, 0, 0, 0, 0 };
             return new Byte[0];
         case 22:
-            Buffer.BlockCopy(d, 2, this.transfer, (d[0] << 8) | d[1], d.Length - 2);
+            Buffer.BlockCopy(body, 2, this.transfer, (body[0] << 8) | body[1], body.Length - 2);
             return new Byte[0];
         case 23:
             // The ECU answers the first frame with flow control at once, so the consecutive
