@@ -86,8 +86,8 @@ namespace T_prog
         {
             if (type == mainUI_msg.MSG_TYPE.UI_COM_INT1)
             {
-                mainUI_msg.UI_COM_INT cmd_mt = (mainUI_msg.UI_COM_INT)data;
-                switch (cmd_mt)
+                mainUI_msg.UI_COM_INT command = (mainUI_msg.UI_COM_INT)data;
+                switch (command)
                 {
                     case mainUI_msg.UI_COM_INT.SYS_INIT_OVER:
                         SafeInvoke(() =>
@@ -205,9 +205,7 @@ namespace T_prog
         /// <param name="lblTotal">标签, 用于显示总进度和当前进度数</param>
         public async Task CheckServerRes(ListBox listBox, ProgressBar proRes, Label pro_num, ProgressBarEx pbar, Label picLab, PictureBox picBox)
         {
-            bool tempFlag = await HasUpdate();
-
-            if (tempFlag == true)
+            if (await HasUpdate() == true)
             {
                 await CheckForUpdates(listBox, proRes, pro_num, pbar, picLab, picBox);
                 mUpdataCfgCallback += InitMethodExePostUpdat;
@@ -280,16 +278,16 @@ namespace T_prog
         public async Task<bool> HasUpdate()
         {
             //递归调用获取升级资源文件
-            string jsonUrlV1 = $"{baseUrl.TrimEnd('/')}/api/updates/version.json";
-            string jsonUrlV2 = $"{baseUrl.TrimEnd('/')}/api/updates/version_res.json";
-            string jsonUrlV3 = $"{baseUrl.TrimEnd('/')}/api/updates/version_app.json";
+            string versionJsonUrl = $"{baseUrl.TrimEnd('/')}/api/updates/version.json";
+            string resJsonUrl = $"{baseUrl.TrimEnd('/')}/api/updates/version_res.json";
+            string appJsonUrl = $"{baseUrl.TrimEnd('/')}/api/updates/version_app.json";
 
-            string jsonStr1 = await CheckForUpdatesRecur(jsonUrlV1);
-            if (jsonStr1.Length == 0)
+            string resVersion = await CheckForUpdatesRecur(versionJsonUrl);
+            if (resVersion.Length == 0)
             {
-                jsonStr1 = await CheckForUpdatesRecur(jsonUrlV2);
+                resVersion = await CheckForUpdatesRecur(resJsonUrl);
             }
-            if (await CheckForUpdatesRecur(jsonUrlV3) == jsonStr1)  //返回整个资源清单 只会影响升级动作流程后续的步骤, 因此返回能够代表整个资源的任何一个文件即可
+            if (await CheckForUpdatesRecur(appJsonUrl) == resVersion)  //返回整个资源清单 只会影响升级动作流程后续的步骤, 因此返回能够代表整个资源的任何一个文件即可
             {
                 //递归成功
                 return true;
@@ -361,9 +359,9 @@ namespace T_prog
 
                         JObject compObj = JObject.Parse(jsonContent);
 
-                        string context = compObj["code"].ToString();
+                        string code = compObj["code"].ToString();
 
-                        if (context.Contains("code:401"))
+                        if (code.Contains("code:401"))
                         {
                             return GetUpdateFilesFromServerFailed();
                         }
@@ -417,11 +415,11 @@ namespace T_prog
                 jsonUrl = $"{baseUrl.TrimEnd('/')}/api/updates/version.json";
             }
 
-            bool flag = await CheckUrlExit(jsonUrl);
+            bool manifestExists = await CheckUrlExit(jsonUrl);
             JObject compObj;
             List<FileInfo> total_updateFiles = new List<FileInfo>();
 
-            if ((flag == true))
+            if (manifestExists == true)
             {
                 if (jsonUrl.IndexOf("version_res.json") >= 0)
                 {
@@ -432,9 +430,7 @@ namespace T_prog
                     compObj = await GetJsonFile(jsonUrl, 0);
                 }
 
-                JArray updatetFiles;
-                updatetFiles = (JArray)compObj["files"];
-                var files = updatetFiles.ToObject<List<FileInfo>>();
+                var files = ((JArray)compObj["files"]).ToObject<List<FileInfo>>();
                 foreach (var file in files)
                     file.DestinationPath = Path.GetFullPath(Path.Combine(baseDir, file.DestinationPath));
                 files.RemoveAll(file => !IsInsideBaseDir(file.DestinationPath));
@@ -443,8 +439,8 @@ namespace T_prog
                 //递归查找其他的 version.json 
                 if (jsonUrl.IndexOf("version_res.json") >= 0)   //如果是资源更新文件 则继续查找剩余所有资源文件
                 {
-                    string jsonUrl1 = $"{baseUrl.TrimEnd('/')}/api/updates/version_app.json";
-                    total_updateFiles.AddRange(await GetManifestUpdateFilesFromServer(jsonUrl1));
+                    string appJsonUrl = $"{baseUrl.TrimEnd('/')}/api/updates/version_app.json";
+                    total_updateFiles.AddRange(await GetManifestUpdateFilesFromServer(appJsonUrl));
                 }
 
                 return total_updateFiles;
@@ -452,19 +448,15 @@ namespace T_prog
 
             //检查 触发 流程
             jsonUrl = $"{baseUrl.TrimEnd('/')}/api/updates/version.json";
-            bool flag2 = await CheckUrlExit(jsonUrl);
-            if (flag2 == true)
+            if (await CheckUrlExit(jsonUrl) == true)
             {
-                List<FileInfo> listTemp = await GetUpdateFilesFromServer(jsonUrl);
-                total_updateFiles.AddRange(listTemp);
+                total_updateFiles.AddRange(await GetUpdateFilesFromServer(jsonUrl));
                 jsonUrl = $"{baseUrl.TrimEnd('/')}/api/updates/version_app.json";
 
-                listTemp = await GetUpdateFilesFromServer(jsonUrl);
-                total_updateFiles.AddRange(listTemp);
+                total_updateFiles.AddRange(await GetUpdateFilesFromServer(jsonUrl));
                 jsonUrl = $"{baseUrl.TrimEnd('/')}/api/updates/version_res.json";
 
-                listTemp = await GetUpdateFilesFromServer(jsonUrl);
-                total_updateFiles.AddRange(listTemp);
+                total_updateFiles.AddRange(await GetUpdateFilesFromServer(jsonUrl));
             }
 
             //升级触发逻辑运行成功
@@ -489,9 +481,9 @@ namespace T_prog
 
                         JObject compObj = JObject.Parse(jsonContent);
 
-                        string context = compObj["code"].ToString();
+                        string code = compObj["code"].ToString();
 
-                        if (context.Contains("code:401"))
+                        if (code.Contains("code:401"))
                         {
                             return false;
                         }
