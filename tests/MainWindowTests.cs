@@ -8,8 +8,8 @@ using Microsoft.CSharp;
 using prog.DLL;
 using Xunit;
 
-// Job 4: Program.Main starts the main application and opens its main window (needs a display: xvfb-run).
-// While it starts, the window runs the resource check of job 3 against the update-server stand-in and then
+// Program.Main starts the main application and opens its main window (needs a display: xvfb-run).
+// While it starts, the window runs the resource check against the update-server stand-in and then
 // sends SYS_INIT_OVER, on which the post-update start launches the updater that the check downloaded.
 [Collection("WinForms")]
 public class MainWindowTests

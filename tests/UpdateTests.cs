@@ -14,7 +14,7 @@ using T_prog;
 using T_prog.USL;
 using Xunit;
 
-// Job 3: UpdateManager against the update-server stand-in (stubs/update-server), reached through the
+// UpdateManager against the update-server stand-in (stubs/update-server), reached through the
 // "updateServer" setting. Needs a display (xvfb-run): the update window and the message boxes are forms.
 [Collection("WinForms")]
 public class UpdateTests
