@@ -95,7 +95,7 @@ public class J2534Tests : IDisposable
     }
 
     [Fact]
-    public void PassThruJobReadsEcuAnswerOverKLine()
+    public void PassThruReadsEcuAnswerOverKLine()
     {
         var channel = Channel(new DeviceStandIn(), 4, 0x1000, 10400);
         Call(0, StartFilter, channel, 1, Msg(4, 0xC0, 0xFF, 0xFF), Msg(4, 0x80, 0xF1, 0x10));
